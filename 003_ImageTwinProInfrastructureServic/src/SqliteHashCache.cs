@@ -172,6 +172,9 @@ public sealed class SqliteHashCache : IHashCache
     private void RecoverCorruptDatabase()
     {
         var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        // Pooled connections keep the damaged file open: on Windows the move below would fail, and
+        // the retry would reuse a handle to the old file.
+        SqliteConnection.ClearAllPools();
 
         // The main file and its WAL and shared-memory sidecars are moved together; leaving a stale
         // -wal beside a fresh database could make SQLite replay pages into it.
