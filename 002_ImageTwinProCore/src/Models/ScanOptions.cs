@@ -48,7 +48,8 @@ public sealed class ScanOptions
     public bool MatchExclusionsAgainstFullPath { get; init; } = true;
 
     /// <summary>
-    /// Full roots that are never scanned. A folder equal to or inside any root is skipped.
+    /// Roots excluded from self-scan: their files are still compared with the other roots, but a
+    /// group formed only inside one of them is not returned.
     /// </summary>
     public IReadOnlyList<string> SelfScanExcludedRoots { get; init; } = [];
 
