@@ -1,0 +1,45 @@
+using System.IO;
+using System.Text.Json;
+
+namespace ImageTwinPro.App.Services;
+
+/// <summary>
+/// Reads and writes %LOCALAPPDATA%\ImageTwinPro\settings.json.
+/// </summary>
+public sealed class UserSettingsService
+{
+    private readonly string _settingsPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ImageTwinPro", "settings.json");
+
+    /// <summary>
+    /// A missing or unreadable file gives the defaults, so a damaged settings.json never stops the
+    /// program from starting.
+    /// </summary>
+    public UserSettings Load()
+    {
+        try
+        {
+            if (File.Exists(_settingsPath))
+                return JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(_settingsPath)) ?? new UserSettings();
+        }
+        catch (Exception exception)
+        {
+            AppLogger.Error("No se pudo leer settings.json; se usan los valores predeterminados.", exception);
+        }
+
+        return new UserSettings();
+    }
+
+    public void Save(UserSettings settings)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
+            File.WriteAllText(_settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch (Exception exception)
+        {
+            AppLogger.Error("No se pudo guardar settings.json.", exception);
+        }
+    }
+}
