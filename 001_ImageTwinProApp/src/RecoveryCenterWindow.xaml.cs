@@ -79,7 +79,7 @@ public partial class RecoveryCenterWindow : Window
         if (_session == null)
             return;
 
-        await _viewModel.RestoreRecoverySessionAsync(_session, restart: false);
+        await _viewModel.RestoreRecoverySessionAsync(_session, restartInterruptedScan: false);
         // Assigned only after the restore completes, so the window stays open while the view model
         // loads the session.
         DialogResult = true;
@@ -90,7 +90,7 @@ public partial class RecoveryCenterWindow : Window
         if (_session == null)
             return;
 
-        await _viewModel.RestoreRecoverySessionAsync(_session, restart: true);
+        await _viewModel.RestoreRecoverySessionAsync(_session, restartInterruptedScan: true);
         DialogResult = true;
     }
 

@@ -86,7 +86,7 @@ public static partial class LocalizationService
             "en" => DynamicEn,
             "fr" => DynamicFr,
             "de" => DynamicDe,
-            _ => Array.Empty<(string Pattern, string Template)>()
+            _ => Array.Empty<(string Pattern, string Replacement)>()
         };
 
         // Patterns are tried in array order and only the first matching rule is applied; if none
@@ -94,7 +94,7 @@ public static partial class LocalizationService
         foreach (var item in patterns)
         {
             var match = Regex.Match(value, item.Pattern, RegexOptions.CultureInvariant);
-            if (match.Success) return Regex.Replace(value, item.Pattern, item.Template, RegexOptions.CultureInvariant);
+            if (match.Success) return Regex.Replace(value, item.Pattern, item.Replacement, RegexOptions.CultureInvariant);
         }
 
         return value;

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows;
 using ImageTwinPro.Core.Models;
 using ImageTwinPro.Core.Services;
-using ImageTwinPro.Infrastructure.Cache;
+using ImageTwinPro.Infrastructure.Services;
 using ImageTwinPro.App.Services;
 
 namespace ImageTwinPro.App.ViewModels;
@@ -229,11 +229,11 @@ public sealed partial class MainViewModel : ObservableObject
                     ? LT("Revisión antes de borrar", LocalizationService.TranslateFormat("Tienes {0:N0} archivos marcados. Abre la vista previa o el comparador antes de enviarlos a la Papelera.", SelectedFilesCount))
                     : HasGroups
                         ? LT("Primero decide qué conservar", "La etiqueta CONSERVAR es una recomendación automática. Puedes cambiarla en cualquier grupo y después usar “Marcar copias”.")
-                        : _selectedMode == AnalysisMode.VisualSimilarity
+                        : _selectedMode == AnalysisMode.Similar
                             ? LT("Umbral de similitud", SimilarityGuidance)
-                            : _selectedMode == AnalysisMode.ExifSimilarity
+                            : _selectedMode == AnalysisMode.Exif
                                 ? LT("EXIF es una pista, no una sentencia", "Este modo agrupa fotografías por metadatos compatibles como cámara, fecha, objetivo, ISO, apertura y focal. Úsalo para localizar candidatos y confirma siempre el contenido antes de borrar.")
-                                : _selectedMode == AnalysisMode.CrossFolderExactMatches
+                                : _selectedMode == AnalysisMode.CompareFolders
                                     ? LT("Comparar carpetas", "Este modo solo muestra copias exactas presentes en raíces distintas. Es ideal para contrastar Fotos, Backup, NAS o discos externos.")
                                     : LT("Empieza por Exactos", "SHA-256 confirma copias idénticas byte a byte. Después puedes pasar a Similares para encontrar redimensionados, recomprimidos o cambios de formato.");
 

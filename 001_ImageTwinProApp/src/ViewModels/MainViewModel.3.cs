@@ -1,10 +1,10 @@
 using Microsoft.Win32;
+using System.IO;
 using System.Windows;
 using System.Runtime.Versioning;
 using ImageTwinPro.App.Services;
 using ImageTwinPro.Core.Models;
 using ImageTwinPro.Core.Services;
-using ImageTwinPro.Core;
 using ImageTwinPro.Infrastructure.FileSystem;
 using System.Security.Cryptography;
 using Microsoft.VisualBasic.FileIO;
@@ -52,10 +52,14 @@ public sealed partial class MainViewModel : ObservableObject
         }
         finally { IsFileOperation = false; }
     }
-    private async Task MoveSelectedAsync()
+    /// <summary>
+    /// The marked files that a move or a Recycle Bin send may touch; null when nothing is left or a
+    /// group would lose its last copy.
+    /// </summary>
+    private ImageFileInfo[]? GuardedSelection()
     {
         var selected = Groups.SelectMany(group => group.Files).Where(file => file.IsSelectedForDeletion).Distinct().ToArray();
-        if (selected.Length == 0) return;
+        if (selected.Length == 0) return null;
         // Protected files are unmarked in the UI as well as dropped from this run, so later
         // operations do not pick them up again.
         var protectedSelected = selected.Where(file => file.IsProtected || IsProtectedPath(file.FullPath)).ToArray();
@@ -66,7 +70,7 @@ public sealed partial class MainViewModel : ObservableObject
                 LocalizationService.Translate("Hay archivos protegidos en la selección. Se han desmarcado antes de mover."),
                 "ImageTwin Pro", MessageBoxButton.OK, MessageBoxImage.Warning);
             selected = selected.Except(protectedSelected).ToArray();
-            if (selected.Length == 0) return;
+            if (selected.Length == 0) return null;
         }
         // Last-copy protection is checked across all groups after protected files are unmarked. A
         // single fully-marked group aborts the whole move before anything is touched.
@@ -75,9 +79,15 @@ public sealed partial class MainViewModel : ObservableObject
             var markedInGroup = group.Files.Count(file => file.IsSelectedForDeletion);
             if (markedInGroup >= group.Files.Count)
             {
-                MessageBox.Show("Protección de última copia: el grupo que contiene '" + group.Files[0].FileName + "' quedaría vacío. Desmarca al menos un archivo.", "ImageTwin Pro · Protección activa", MessageBoxButton.OK, MessageBoxImage.Warning); return;
+                MessageBox.Show("Protección de última copia: el grupo que contiene '" + group.Files[0].FileName + "' quedaría vacío. Desmarca al menos un archivo.", "ImageTwin Pro · Protección activa", MessageBoxButton.OK, MessageBoxImage.Warning); return null;
             }
         }
+        return selected;
+    }
+    private async Task MoveSelectedAsync()
+    {
+        var selected = GuardedSelection();
+        if (selected is null) return;
         var dialog = new OpenFolderDialog { Title = LocalizationService.Translate("Mover duplicados seleccionados a…"), Multiselect = false };
         if (dialog.ShowDialog() != true) return;
         // Con espacio insuficiente no se mueve absolutamente nada.
@@ -88,12 +98,12 @@ public sealed partial class MainViewModel : ObservableObject
         }
         var safetyNote = _selectedMode == AnalysisMode.Exif
             ? "\n\nATENCIÓN: son coincidencias EXIF. Compartir metadatos no demuestra que sean duplicados; confirma manualmente cada selección antes de moverla."
-            : _selectedMode == AnalysisMode.Similarity
+            : _selectedMode == AnalysisMode.Similar
                 ? "\n\nATENCIÓN: son coincidencias visuales. Revisa cada selección si no has confirmado el archivo mediante Exactos."
                 : string.Empty;
         if (MessageBox.Show($"Se moverán {selected.Length:N0} archivos a:\n{dialog.FolderName}{safetyNote}\n\n¿Continuar?",
             "ImageTwin Pro · Mover archivos", MessageBoxButton.YesNo,
-            _selectedMode == AnalysisMode.Similarity || _selectedMode == AnalysisMode.Exif ? MessageBoxImage.Warning : MessageBoxImage.Question)
+            _selectedMode == AnalysisMode.Similar || _selectedMode == AnalysisMode.Exif ? MessageBoxImage.Warning : MessageBoxImage.Question)
             != MessageBoxResult.Yes) return;
         IsFileOperation = true;
         try

@@ -349,7 +349,7 @@ namespace ImageTwinPro.App.ViewModels
 
             return new RecoverySession
             {
-                CapturedAtUtc = DateTime.UtcNow,
+                SavedAtUtc = DateTime.UtcNow,
                 State = state,
                 StatusText = StatusText,
                 ProgressValue = ProgressValue,
@@ -368,17 +368,17 @@ namespace ImageTwinPro.App.ViewModels
             var project = session.Project;
 
             // Clearing folders first keeps folders from the current session out of the restored
-            // one; settings are applied with projectMode false before folders and groups are
+            // one; settings are applied with announce false before folders and groups are
             // rebuilt.
             ClearFolders();
             _selectedMode = project.Mode;
             SimilarityThreshold = project.SimilarityThreshold;
             SelectedPerformanceProfile = project.PerformanceProfile;
-            ApplyProSettings(project.KeepPreference, project.MinimumFileSizeKb, project.ExcludeHiddenAndSystemFiles, project.ExcludedPathTokens, project.ProtectedFolders, projectMode: false);
-            ApplyPro10Settings(project.AutoDeleteEmptyFolders, project.MatchExclusionsAgainstFullPath, projectMode: false);
-            ApplyV11Settings(project.ReadExifMetadata, project.TransformInvariantMatching, projectMode: false);
-            ApplyV12Settings(project.CropTolerantMatching, projectMode: false);
-            ApplyCloudSettings(project.SkipCloudOnlineOnlyFiles, projectMode: false);
+            ApplyProSettings(project.KeepPreference, project.MinimumFileSizeKb, project.ExcludeHiddenAndSystemFiles, project.ExcludedPathTokens, project.ProtectedFolders, announce: false);
+            ApplyPro10Settings(project.AutoDeleteEmptyFolders, project.MatchExclusionsAgainstFullPath, announce: false);
+            ApplyV11Settings(project.ReadExifMetadata, project.TransformInvariantMatching, announce: false);
+            ApplyV12Settings(project.CropTolerantMatching, announce: false);
+            ApplyCloudSettings(project.SkipCloudOnlineOnlyFiles, announce: false);
             RestoreV13Settings(project.ViewMode, project.ThumbnailScale);
             SetPinnedFiles(project.PinnedFiles);
 

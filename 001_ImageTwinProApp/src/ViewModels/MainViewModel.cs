@@ -1,11 +1,16 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using System.Windows.Data;
 using ImageTwinPro.App.Services;
 using ImageTwinPro.Core.Interfaces;
 using ImageTwinPro.Core.Models;
+using ImageTwinPro.Infrastructure.FileSystem;
+using ImageTwinPro.Infrastructure.Services;
 using Microsoft.Win32;
 using System.Threading;
 
@@ -276,8 +281,8 @@ public sealed partial class MainViewModel : ObservableObject
         StatusText = mode switch
         {
             AnalysisMode.Similar => "Modo Similares: ajusta el umbral y pulsa Buscar duplicados.",
-            AnalysisMode.ExifSimilarity => "Modo EXIF: busca grupos por metadatos similares. Es un modo de revisión, no de borrado automático.",
-            AnalysisMode.FolderComparison => "Modo Comparar carpetas: selecciona al menos dos carpetas.",
+            AnalysisMode.Exif => "Modo EXIF: busca grupos por metadatos similares. Es un modo de revisión, no de borrado automático.",
+            AnalysisMode.CompareFolders => "Modo Comparar carpetas: selecciona al menos dos carpetas.",
             _ => "Modo Exactos: preclasificación rápida y confirmación SHA-256."
         };
 
@@ -634,5 +639,705 @@ public sealed partial class MainViewModel : ObservableObject
         // culture that uses a comma for decimals.
         if (double.TryParse(value.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var threshold))
             SimilarityThreshold = threshold;
+    }
+
+    private readonly IImageDuplicateScanner _scanner;
+    private readonly HashSet<string> _forcedCloudRoots = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _pinnedFiles = new(StringComparer.OrdinalIgnoreCase);
+    private CancellationTokenSource? _cts;
+    private ManualResetEventSlim? _pauseGate;
+    private AnalysisMode _selectedMode;
+    private string _statusText = string.Empty;
+    private bool _hasCompletedScan;
+    private long _totalFiles;
+    private long _duplicateFiles;
+    private long _recoverableBytes;
+    private TimeSpan _lastElapsed;
+    private int _tipIndex;
+    private DateTime _lastRecoveryProgressSaveUtc;
+    private bool _selectionStatsPending;
+
+    private string _selectedSortOption = "Prioridad de revisión";
+    private string _selectedPerformanceProfile = "Equilibrado";
+    private string _searchText = string.Empty;
+    private double _similarityThreshold = 90;
+    private bool _showTips = true;
+    private string _progressText = string.Empty;
+    private double _progressValue;
+    private bool _isProgressIndeterminate;
+    private bool _isScanning;
+    private bool _isCancelling;
+    private bool _isFileOperation;
+    private string _keepPreference = "Mejor calidad";
+    private double _minimumFileSizeKb;
+    private bool _excludeHiddenAndSystemFiles = true;
+    private string _excludedPathTokens = string.Empty;
+    private string _protectedFolders = string.Empty;
+    private bool _skipCloudOnlineOnlyFiles = true;
+    private bool _autoDeleteEmptyFolders;
+    private bool _matchExclusionsAgainstFullPath = true;
+    private bool _readExifMetadata = true;
+    private bool _transformInvariantMatching = true;
+    private bool _cropTolerantMatching;
+    private string _selectedViewMode = "Tarjetas";
+    private double _thumbnailScale = 1.0;
+    private bool _isPaused;
+    private bool _showOnlyNeedsReview;
+
+    public MainViewModel()
+    {
+        var cachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ImageTwinPro", "cache.db");
+        var cache = new ResilientHashCache(new SqliteHashCache(cachePath), (context, exception) => AppLogger.Error(context, exception));
+        _scanner = new ImageDuplicateScanner(cache);
+
+        GroupsView = CollectionViewSource.GetDefaultView(Groups);
+        GroupsView.Filter = item => item is DuplicateGroup group
+            && (!ShowOnlyNeedsReview || group.NeedsReview)
+            && (string.IsNullOrWhiteSpace(SearchText) || group.Files.Any(file => file.FullPath.Contains(SearchText.Trim(), StringComparison.OrdinalIgnoreCase)));
+        Folders.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(HasFolders));
+            OnPropertyChanged(nameof(FolderCountText));
+            OnPropertyChanged(nameof(CloudFolderCount));
+            OnPropertyChanged(nameof(CloudFolderCountText));
+            OnPropertyChanged(nameof(CanStartScan));
+            NotifyTips();
+            RefreshCommands();
+        };
+
+        AddFolderCommand = new RelayCommand(AddFolder, () => !IsBusy);
+        RemoveFolderCommand = new RelayCommand(parameter => RemoveFolder(parameter as FolderEntryViewModel), parameter => parameter is FolderEntryViewModel && !IsBusy);
+        ClearFoldersCommand = new RelayCommand(ClearFolders, () => Folders.Count > 0 && !IsBusy);
+        ClearResultsCommand = new RelayCommand(ClearResults, () => Groups.Count > 0 && !IsBusy);
+        OpenRecycleBinCommand = new RelayCommand(OpenRecycleBin);
+        StartScanCommand = new AsyncRelayCommand(StartScanAsync, () => CanStartScan);
+        CancelScanCommand = new RelayCommand(CancelScan, () => IsScanning && !IsCancelling);
+        SwitchToSimilarAndScanCommand = new AsyncRelayCommand(SwitchToSimilarAndScanAsync, () => Folders.Count > 0 && !IsBusy);
+        AutoSelectCommand = new RelayCommand(AutoSelect, () => Groups.Count > 0 && !IsBusy);
+        ClearSelectionCommand = new RelayCommand(ClearSelection, () => HasSelection && !IsBusy);
+        MarkGroupCommand = new RelayCommand(parameter => MarkGroup(parameter as DuplicateGroup), parameter => parameter is DuplicateGroup && !IsBusy);
+        ClearGroupCommand = new RelayCommand(parameter => ClearGroup(parameter as DuplicateGroup), parameter => parameter is DuplicateGroup && !IsBusy);
+        KeepFileCommand = new RelayCommand(parameter => KeepFile(parameter as ImageFileInfo), parameter => parameter is ImageFileInfo && !IsBusy);
+        SetSimilarityPresetCommand = new RelayCommand(SetSimilarityPreset, _ => !IsBusy);
+        DeleteSelectedCommand = new AsyncRelayCommand(DeleteSelectedAsync, () => HasSelection && !IsBusy);
+        ExportCsvCommand = new RelayCommand(ExportCsv, () => Groups.Count > 0 && !IsBusy);
+        SetModeCommand = new RelayCommand(parameter => SetMode((AnalysisMode)parameter!), parameter => parameter is AnalysisMode && !IsBusy);
+        NextTipCommand = new RelayCommand(NextTip);
+        InitializePro10Commands();
+        InitializeV13Commands();
+        InitializeV19Commands();
+
+        ApplySort();
+        StatusText = "Añade una o varias carpetas para comenzar.";
+    }
+
+    public ObservableCollection<FolderEntryViewModel> Folders { get; } = new();
+    public ObservableCollection<DuplicateGroup> Groups { get; } = new();
+    public ICollectionView GroupsView { get; }
+
+    public IReadOnlyList<string> SortOptions { get; } = ["Prioridad de revisión", "Más espacio recuperable", "Más archivos por grupo", "Mayor similitud", "Nombre del recomendado"];
+    public IReadOnlyList<string> PerformanceProfiles { get; } = ["Suave", "Equilibrado", "Máximo"];
+    public IReadOnlyList<string> ViewModes { get; } = ["Compacta", "Tarjetas", "Galería", "Detalles"];
+
+    public RelayCommand AddFolderCommand { get; }
+    public RelayCommand RemoveFolderCommand { get; }
+    public RelayCommand ClearFoldersCommand { get; }
+    public RelayCommand ClearResultsCommand { get; }
+    public RelayCommand OpenRecycleBinCommand { get; }
+    public AsyncRelayCommand StartScanCommand { get; }
+    public RelayCommand CancelScanCommand { get; }
+    public AsyncRelayCommand SwitchToSimilarAndScanCommand { get; }
+    public RelayCommand AutoSelectCommand { get; }
+    public RelayCommand ClearSelectionCommand { get; }
+    public RelayCommand MarkGroupCommand { get; }
+    public RelayCommand ClearGroupCommand { get; }
+    public RelayCommand KeepFileCommand { get; }
+    public RelayCommand SetSimilarityPresetCommand { get; }
+    public AsyncRelayCommand DeleteSelectedCommand { get; }
+    public RelayCommand ExportCsvCommand { get; }
+    public RelayCommand SetModeCommand { get; }
+    public RelayCommand NextTipCommand { get; }
+
+    public string SelectedSortOption
+    {
+        get => _selectedSortOption;
+        set
+        {
+            if (SetProperty(ref _selectedSortOption, value))
+                ApplySort();
+        }
+    }
+
+    public string SelectedPerformanceProfile
+    {
+        get => _selectedPerformanceProfile;
+        set
+        {
+            if (SetProperty(ref _selectedPerformanceProfile, value))
+            {
+                OnPropertyChanged(nameof(PerformanceGuidance));
+                NotifyTips();
+            }
+        }
+    }
+
+    public string SearchText
+    {
+        get => _searchText;
+        set
+        {
+            if (!SetProperty(ref _searchText, value ?? string.Empty))
+                return;
+
+            GroupsView.Refresh();
+            OnPropertyChanged(nameof(FilteredGroupCountText));
+        }
+    }
+
+    public double SimilarityThreshold
+    {
+        get => _similarityThreshold;
+        set
+        {
+            if (!SetProperty(ref _similarityThreshold, value))
+                return;
+
+            OnPropertyChanged(nameof(SimilarityGuidance));
+            OnPropertyChanged(nameof(ResultSubtitle));
+            NotifyTips();
+        }
+    }
+
+    public bool ShowTips
+    {
+        get => _showTips;
+        set => SetProperty(ref _showTips, value);
+    }
+
+    public AnalysisMode CurrentMode => _selectedMode;
+    public bool IsExactMode => _selectedMode == AnalysisMode.Exact;
+    public bool IsSimilarMode => _selectedMode == AnalysisMode.Similar;
+    public bool IsCompareFoldersMode => _selectedMode == AnalysisMode.CompareFolders;
+    public bool IsExifMode => _selectedMode == AnalysisMode.Exif;
+
+    /// <summary>
+    /// Dynamic texts ("Preparando 12 grupos para revisión…") are translated on the way in, so every
+    /// writer can pass its Spanish text.
+    /// </summary>
+    public string StatusText
+    {
+        get => _statusText;
+        set => SetProperty(ref _statusText, LocalizationService.TranslateDynamic(value));
+    }
+
+    public string ProgressText
+    {
+        get => _progressText;
+        set => SetProperty(ref _progressText, value);
+    }
+
+    public double ProgressValue
+    {
+        get => _progressValue;
+        set => SetProperty(ref _progressValue, value);
+    }
+
+    public bool IsProgressIndeterminate
+    {
+        get => _isProgressIndeterminate;
+        set => SetProperty(ref _isProgressIndeterminate, value);
+    }
+
+    public bool IsScanning
+    {
+        get => _isScanning;
+        private set
+        {
+            if (SetProperty(ref _isScanning, value))
+                NotifyBusyState();
+        }
+    }
+
+    public bool IsCancelling
+    {
+        get => _isCancelling;
+        private set
+        {
+            if (SetProperty(ref _isCancelling, value))
+            {
+                OnPropertyChanged(nameof(CancelButtonText));
+                RefreshCommands();
+            }
+        }
+    }
+
+    public bool IsFileOperation
+    {
+        get => _isFileOperation;
+        private set
+        {
+            if (SetProperty(ref _isFileOperation, value))
+                NotifyBusyState();
+        }
+    }
+
+    public bool IsBusy => IsScanning || IsFileOperation;
+
+    public bool CanStartScan => !IsBusy && Folders.Count > 0 && (_selectedMode != AnalysisMode.CompareFolders || Folders.Count >= 2);
+
+    public bool HasFolders => Folders.Count > 0;
+    public bool HasGroups => Groups.Count > 0;
+    public bool HasSelection => SelectedFilesCount > 0;
+    public int SelectedFilesCount => Groups.Sum(group => group.SelectedCount);
+    public int CloudFolderCount => Folders.Count(folder => folder.IsCloudBacked);
+
+    /// <summary>True after a scan that found nothing: the empty-state texts are shown.</summary>
+    public bool ShowEmptyState => _hasCompletedScan && Groups.Count == 0 && !IsScanning;
+
+    /// <summary>True before any result: the welcome texts are shown.</summary>
+    public bool ShowWelcome => !_hasCompletedScan && Groups.Count == 0 && !IsScanning;
+
+    /// <summary>
+    /// Keep rules and protected paths also apply to results already open, so a change re-ranks them.
+    /// </summary>
+    public string KeepPreference
+    {
+        get => _keepPreference;
+        private set
+        {
+            if (!SetProperty(ref _keepPreference, value))
+                return;
+
+            OnPropertyChanged(nameof(ProSettingsSummary));
+            RefreshProtectionAndRecommendations();
+        }
+    }
+
+    public double MinimumFileSizeKb
+    {
+        get => _minimumFileSizeKb;
+        private set => SetProperty(ref _minimumFileSizeKb, value);
+    }
+
+    public bool ExcludeHiddenAndSystemFiles
+    {
+        get => _excludeHiddenAndSystemFiles;
+        private set => SetProperty(ref _excludeHiddenAndSystemFiles, value);
+    }
+
+    public string ExcludedPathTokens
+    {
+        get => _excludedPathTokens;
+        private set => SetProperty(ref _excludedPathTokens, value ?? string.Empty);
+    }
+
+    public string ProtectedFolders
+    {
+        get => _protectedFolders;
+        private set
+        {
+            if (SetProperty(ref _protectedFolders, value ?? string.Empty))
+                RefreshProtectionAndRecommendations();
+        }
+    }
+
+    public bool SkipCloudOnlineOnlyFiles
+    {
+        get => _skipCloudOnlineOnlyFiles;
+        private set
+        {
+            if (SetProperty(ref _skipCloudOnlineOnlyFiles, value))
+                OnPropertyChanged(nameof(CloudSafetyText));
+        }
+    }
+
+    public string CancelButtonText => LocalizationService.Translate(IsCancelling ? "Cancelando…" : "■ Detener");
+
+    public string PerformanceGuidance => LocalizationService.Translate(SelectedPerformanceProfile switch
+    {
+        "Suave" => "Menor impacto · ideal si quieres seguir usando el equipo mientras analiza.",
+        "Máximo" => "Más concurrencia · puede usar más CPU y disco durante el análisis.",
+        _ => "Recomendado · buen equilibrio entre velocidad y fluidez de Windows."
+    });
+
+    public string SimilarityGuidance => string.Join(" · ", new[]
+    {
+        $"{SimilarityThreshold:0} %",
+        LocalizationService.Translate("Cuanto más alto, más estricta será la coincidencia visual."),
+        TransformInvariantMatching ? LocalizationService.Translate("Detectar rotaciones y espejos en el modo Similares") : null,
+        CropTolerantMatching ? LocalizationService.Translate("Detectar recortes moderados de la misma fotografía") : null
+    }.Where(part => part is not null));
+
+    public string GroupCountText => LocalizationService.TranslateDynamic($"{Groups.Count} grupos");
+
+    public string FilteredGroupCountText => LocalizationService.TranslateDynamic($"{GroupsView.Cast<object>().Count()} grupos");
+
+    public string FolderCountText => LocalizationService.TranslateDynamic(Folders.Count == 1 ? "1 carpeta" : $"{Folders.Count} carpetas");
+
+    public string CloudFolderCountText => CloudFolderCount == 0
+        ? LocalizationService.Translate("Sin fuentes cloud")
+        : LocalizationService.TranslateFormat("{0:N0} fuentes cloud", CloudFolderCount);
+
+    public string CloudSafetyText => LocalizationService.Translate(SkipCloudOnlineOnlyFiles
+        ? "Nube segura · solo contenido local"
+        : "Nube completa · puede descargar archivos bajo demanda");
+
+    public string SelectedFilesText => SelectedFilesCount == 0
+        ? LocalizationService.Translate("Nada marcado para eliminar")
+        : LocalizationService.TranslateDynamic(SelectedFilesCount == 1 ? "1 archivo marcado" : $"{SelectedFilesCount} archivos marcados");
+
+    public string SelectionSummaryText => SelectedFilesCount == 0
+        ? SelectedFilesText
+        : LocalizationService.TranslateFormat(
+            "{0} · {1} listos para revisar",
+            SelectedFilesText,
+            ImageFileInfo.FormatBytes(Groups.SelectMany(group => group.Files).Where(file => file.IsSelectedForDeletion).Sum(file => file.Length)));
+
+    public string ResultTitle => LocalizationService.Translate(_selectedMode switch
+    {
+        AnalysisMode.Similar => "Imágenes visualmente similares",
+        AnalysisMode.Exif => "Coincidencias por metadatos EXIF",
+        AnalysisMode.CompareFolders => "Coincidencias entre carpetas",
+        _ => "Duplicados exactos"
+    });
+
+    public string ResultSubtitle => _selectedMode switch
+    {
+        AnalysisMode.Similar => LocalizationService.TranslateFormat("pHash + dHash · umbral mínimo {0:0} %. Detecta redimensionado, recomprimido, rotación, espejo y cambio de formato.", SimilarityThreshold),
+        AnalysisMode.Exif => LocalizationService.TranslateFormat("Compara cámara, fecha de captura, objetivo, ISO y otros tags disponibles · umbral {0:0} %. Modo de revisión: no marca archivos automáticamente.", SimilarityThreshold),
+        AnalysisMode.CompareFolders => LocalizationService.Translate("Solo muestra archivos idénticos que aparecen en dos o más carpetas de análisis."),
+        _ => LocalizationService.Translate("Preclasificación rápida + SHA-256 para confirmar contenido idéntico sin depender del nombre o la ruta.")
+    };
+
+    public string EmptyTitle => LocalizationService.Translate(_selectedMode switch
+    {
+        AnalysisMode.Similar => "No encontramos imágenes suficientemente similares",
+        AnalysisMode.Exif => "No encontramos grupos EXIF suficientemente similares",
+        AnalysisMode.CompareFolders => "No hay coincidencias exactas entre las carpetas",
+        _ => "No se encontraron duplicados exactos"
+    });
+
+    public string EmptyDescription => _selectedMode switch
+    {
+        AnalysisMode.Similar => LocalizationService.TranslateFormat("Se analizaron {0:N0} imágenes con un umbral del {1:0} %. Puedes reducirlo para ampliar la búsqueda.", _totalFiles, SimilarityThreshold),
+        AnalysisMode.Exif => LocalizationService.TranslateFormat("Se analizaron {0:N0} imágenes buscando metadatos EXIF comparables con un umbral del {1:0} %.", _totalFiles, SimilarityThreshold),
+        AnalysisMode.CompareFolders => LocalizationService.TranslateFormat("Se analizaron {0:N0} imágenes. Ningún archivo exacto aparece en más de una carpeta seleccionada.", _totalFiles),
+        _ => LocalizationService.TranslateFormat("Se analizaron {0:N0} imágenes. Prueba el modo Similares para localizar versiones redimensionadas o recomprimidas.", _totalFiles)
+    };
+
+    public string ProSettingsSummary => string.Join(" · ", new[]
+    {
+        LocalizationService.Translate(KeepPreference),
+        MinimumFileSizeKb > 0 ? $"≥ {MinimumFileSizeKb:0.##} KB" : null,
+        ParseList(ExcludedPathTokens).Count > 0 ? $"{LocalizationService.Translate("Exclusiones")}: {ParseList(ExcludedPathTokens).Count:N0}" : null,
+        ParseList(ProtectedFolders).Count > 0 ? $"{LocalizationService.Translate("Rutas protegidas")}: {ParseList(ProtectedFolders).Count:N0}" : null,
+        ReadExifMetadata ? LocalizationService.Translate("EXIF") : null,
+        TransformInvariantMatching || CropTolerantMatching ? LocalizationService.Translate("Rotaciones, espejos y recortes") : null
+    }.Where(part => part is not null));
+
+    public string CurrentTipTitle => CurrentTip.Title;
+    public string CurrentTipText => CurrentTip.Text;
+    public string TipCounterText => $"{_tipIndex % GetTips().Count + 1}/{GetTips().Count}";
+    private (string Title, string Text) CurrentTip => GetTips()[_tipIndex % GetTips().Count];
+
+    public string TotalFilesText => _totalFiles.ToString("N0");
+    public string DuplicateFilesText => _duplicateFiles.ToString("N0");
+    public string RecoverableText => ImageFileInfo.FormatBytes(_recoverableBytes);
+    public string LastElapsedText => _lastElapsed > TimeSpan.Zero ? $"{_lastElapsed.TotalSeconds:0.0} s" : "—";
+
+    private void NotifyBusyState()
+    {
+        OnPropertyChanged(nameof(IsBusy));
+        OnPropertyChanged(nameof(CanStartScan));
+        OnPropertyChanged(nameof(ShowEmptyState));
+        OnPropertyChanged(nameof(ShowWelcome));
+        RefreshCommands();
+    }
+
+    /// <summary>
+    /// Adds a group and follows it, so the selection figures and the recoverable total move with
+    /// the user's ticks and pins.
+    /// </summary>
+    private void AddGroup(DuplicateGroup group)
+    {
+        group.PropertyChanged += Group_PropertyChanged;
+        Groups.Add(group);
+    }
+
+    private void Group_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(DuplicateGroup.RecoverableBytes))
+        {
+            _recoverableBytes = Groups.Sum(group => group.RecoverableBytes);
+            OnPropertyChanged(nameof(RecoverableText));
+        }
+        else if (e.PropertyName == nameof(DuplicateGroup.SelectedCount) && !_selectionStatsPending)
+        {
+            // Bulk actions tick thousands of files; the totals are recounted once, after them.
+            _selectionStatsPending = true;
+            System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(new Action(NotifySelectionStats), System.Windows.Threading.DispatcherPriority.Background);
+        }
+    }
+
+    private void ApplyProtectionState(DuplicateGroup group)
+    {
+        var autoCheckExcluded = Folders.Where(folder => folder.ExcludeFromAutoCheck).Select(folder => folder.Path).ToArray();
+        foreach (var file in group.Files)
+        {
+            file.IsProtected = IsProtectedPath(file.FullPath);
+            file.IsAutoCheckExcluded = autoCheckExcluded.Any(root => IsSameOrUnder(file.FullPath, root));
+        }
+    }
+
+    private bool IsProtectedPath(string path) => ParseList(ProtectedFolders).Any(folder =>
+    {
+        try
+        {
+            return IsSameOrUnder(path, folder);
+        }
+        catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            // Una ruta protegida mal escrita no protege nada, pero tampoco bloquea la revisión.
+            return false;
+        }
+    });
+
+    /// <summary>One entry per line or separated by ';', trimmed, blanks dropped.</summary>
+    private static IReadOnlyList<string> ParseList(string? text) =>
+        (text ?? string.Empty).Split(new[] { '\r', '\n', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+
+    private void ApplySort()
+    {
+        var keys = SelectedSortOption switch
+        {
+            "Más espacio recuperable" => new[] { (nameof(DuplicateGroup.RecoverableBytes), ListSortDirection.Descending) },
+            "Más archivos por grupo" => new[] { (nameof(DuplicateGroup.Count), ListSortDirection.Descending), (nameof(DuplicateGroup.RecoverableBytes), ListSortDirection.Descending) },
+            "Mayor similitud" => new[] { (nameof(DuplicateGroup.GroupSimilarity), ListSortDirection.Descending), (nameof(DuplicateGroup.RecoverableBytes), ListSortDirection.Descending) },
+            "Nombre del recomendado" => new[] { (nameof(DuplicateGroup.RecommendedFileName), ListSortDirection.Ascending) },
+            _ => new[] { (nameof(DuplicateGroup.ReviewPriority), ListSortDirection.Ascending), (nameof(DuplicateGroup.RecoverableBytes), ListSortDirection.Descending) }
+        };
+
+        using (GroupsView.DeferRefresh())
+        {
+            GroupsView.SortDescriptions.Clear();
+            foreach (var (property, direction) in keys)
+                GroupsView.SortDescriptions.Add(new SortDescription(property, direction));
+        }
+    }
+
+    private void ResetStats(bool scanning)
+    {
+        _totalFiles = 0;
+        _duplicateFiles = 0;
+        _recoverableBytes = 0;
+        _lastElapsed = TimeSpan.Zero;
+        ProgressValue = 0;
+        IsProgressIndeterminate = scanning;
+        ProgressText = scanning ? LocalizationService.Translate("Descubriendo imágenes") : string.Empty;
+        NotifyStats();
+        NotifySelectionStats();
+    }
+
+    private void NotifyStats()
+    {
+        OnPropertyChanged(nameof(TotalFilesText));
+        OnPropertyChanged(nameof(DuplicateFilesText));
+        OnPropertyChanged(nameof(RecoverableText));
+        OnPropertyChanged(nameof(LastElapsedText));
+        OnPropertyChanged(nameof(GroupCountText));
+        OnPropertyChanged(nameof(FilteredGroupCountText));
+        OnPropertyChanged(nameof(EmptyDescription));
+    }
+
+    private void NotifyModeProperties()
+    {
+        OnPropertyChanged(nameof(CurrentMode));
+        OnPropertyChanged(nameof(IsExactMode));
+        OnPropertyChanged(nameof(IsSimilarMode));
+        OnPropertyChanged(nameof(IsCompareFoldersMode));
+        OnPropertyChanged(nameof(IsExifMode));
+        OnPropertyChanged(nameof(ResultTitle));
+        OnPropertyChanged(nameof(ResultSubtitle));
+        OnPropertyChanged(nameof(EmptyTitle));
+        OnPropertyChanged(nameof(EmptyDescription));
+        OnPropertyChanged(nameof(CanStartScan));
+        RefreshCommands();
+    }
+
+    private void NotifyResultState()
+    {
+        OnPropertyChanged(nameof(HasGroups));
+        OnPropertyChanged(nameof(ShowEmptyState));
+        OnPropertyChanged(nameof(ShowWelcome));
+        OnPropertyChanged(nameof(GroupCountText));
+        OnPropertyChanged(nameof(FilteredGroupCountText));
+        OnPropertyChanged(nameof(PinnedFilesCount));
+        OnPropertyChanged(nameof(PinnedFilesCountText));
+        NotifyTips();
+        RefreshCommands();
+    }
+
+    private void NotifySelectionStats()
+    {
+        _selectionStatsPending = false;
+        OnPropertyChanged(nameof(SelectedFilesCount));
+        OnPropertyChanged(nameof(HasSelection));
+        OnPropertyChanged(nameof(SelectedFilesText));
+        OnPropertyChanged(nameof(SelectionSummaryText));
+        NotifyTips();
+        RefreshCommands();
+    }
+
+    /// <summary>
+    /// Drops the given paths from their groups (a group is rebuilt without them), drops groups left
+    /// with fewer than two files, and recounts the figures.
+    /// </summary>
+    private void RefreshAfterDeletion(IReadOnlySet<string> removedPaths)
+    {
+        for (var index = Groups.Count - 1; index >= 0; index--)
+        {
+            var group = Groups[index];
+            var remaining = group.Files.Where(file => !removedPaths.Contains(file.FullPath)).ToArray();
+            if (remaining.Length == group.Files.Count)
+                continue;
+
+            group.PropertyChanged -= Group_PropertyChanged;
+            Groups.RemoveAt(index);
+            if (remaining.Length < 2)
+                continue;
+
+            var rebuilt = new DuplicateGroup
+            {
+                Key = group.Key,
+                IsExact = group.IsExact,
+                IsExifMatch = group.IsExifMatch,
+                GroupSimilarity = group.GroupSimilarity,
+                ExifSimilarityPercent = group.ExifSimilarityPercent,
+                ExifComparableFiles = group.ExifComparableFiles,
+                Files = remaining
+            };
+            rebuilt.PropertyChanged += Group_PropertyChanged;
+            Groups.Insert(index, rebuilt);
+        }
+
+        _totalFiles = Math.Max(0, _totalFiles - removedPaths.Count);
+        _duplicateFiles = Groups.Sum(group => Math.Max(0, group.Count - 1));
+        _recoverableBytes = Groups.Sum(group => group.RecoverableBytes);
+        NotifyStats();
+        NotifyResultState();
+        NotifySelectionStats();
+        SaveRecoverySnapshot("Review", true);
+    }
+
+    /// <summary>
+    /// Sends the marked files to the Recycle Bin behind the same guards as a move: protected files
+    /// are unmarked, no group may lose its last copy, and the user confirms first.
+    /// </summary>
+    private async Task DeleteSelectedAsync()
+    {
+        var selected = GuardedSelection();
+        if (selected is null)
+            return;
+
+        var safetyNote = _selectedMode == AnalysisMode.Exif
+            ? "\n\nATENCIÓN: son coincidencias EXIF. Compartir metadatos no demuestra que sean duplicados; confirma manualmente cada selección antes de enviarla a la Papelera."
+            : _selectedMode == AnalysisMode.Similar
+                ? "\n\nATENCIÓN: son coincidencias visuales. Revisa cada selección si no has confirmado el archivo mediante Exactos."
+                : string.Empty;
+        if (MessageBox.Show($"Se enviarán {selected.Length:N0} archivos ({ImageFileInfo.FormatBytes(selected.Sum(file => file.Length))}) a la Papelera de Windows.{safetyNote}\n\n¿Continuar?",
+                "ImageTwin Pro · Papelera", MessageBoxButton.YesNo,
+                safetyNote.Length > 0 ? MessageBoxImage.Warning : MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+
+        IsFileOperation = true;
+        try
+        {
+            StatusText = $"Enviando {selected.Length:N0} archivos a la Papelera…";
+            var deletedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var sourceDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var errors = 0;
+            foreach (var file in selected)
+            {
+                if (!File.Exists(file.FullPath)) { errors++; continue; }
+                try
+                {
+                    await Task.Run(() => Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(
+                        file.FullPath,
+                        Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
+                        Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin));
+                    OperationJournalService.Record("Papelera", "OK", file.FullPath, file.Length, null, null);
+                    deletedPaths.Add(file.FullPath);
+                    if (Path.GetDirectoryName(file.FullPath) is { Length: > 0 } source)
+                        sourceDirectories.Add(source);
+                }
+                catch (Exception ex)
+                {
+                    errors++;
+                    OperationJournalService.Record("Papelera", "ERROR", file.FullPath, file.Length, null, ex.Message);
+                    AppLogger.Error($"No se pudo enviar '{file.FullPath}' a la Papelera.", ex);
+                }
+            }
+
+            if (deletedPaths.Count > 0) RefreshAfterDeletion(deletedPaths);
+            if (AutoDeleteEmptyFolders) DeleteEmptyFoldersSafely(sourceDirectories);
+            StatusText = $"Papelera · {deletedPaths.Count:N0} archivos enviados{(errors > 0 ? $" · {errors:N0} incidencias" : string.Empty)}.";
+        }
+        finally { IsFileOperation = false; }
+    }
+
+    /// <summary>A CSV report of every group and file, with the fields of the XML export, for Excel.</summary>
+    private void ExportCsv()
+    {
+        var dialog = new SaveFileDialog
+        {
+            Title = "Exportar resultados a CSV",
+            Filter = "CSV (*.csv)|*.csv|Todos los archivos (*.*)|*.*",
+            FileName = $"ImageTwinPro_{DateTime.Now:yyyyMMdd_HHmm}.csv",
+            DefaultExt = ".csv"
+        };
+        if (dialog.ShowDialog() != true) return;
+
+        static string Field(object? value)
+        {
+            var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
+            return text.IndexOfAny(new[] { ';', '"', '\r', '\n' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
+        }
+
+        try
+        {
+            var lines = new List<string>
+            {
+                "Group;Type;GroupSimilarity;ExifSimilarity;RecoverableBytes;Keep;Selected;Protected;Path;Root;SizeBytes;Dimensions;Modified;Similarity;QualityScore;SharpnessScore;PinnedKeep;Camera;DateTaken;Lens;ISO;Exposure;Aperture;FocalLength;HasGps;Sha256"
+            };
+            var index = 0;
+            foreach (var group in Groups)
+            {
+                index++;
+                foreach (var file in group.Files)
+                {
+                    lines.Add(string.Join(';', new object?[]
+                    {
+                        index, group.IsExact ? "Exact" : group.IsExifMatch ? "Exif" : "Similar",
+                        group.GroupSimilarity.ToString("0.0", CultureInfo.InvariantCulture),
+                        group.ExifSimilarityPercent?.ToString("0.0", CultureInfo.InvariantCulture), group.RecoverableBytes,
+                        file.IsRecommendedKeep, file.IsSelectedForDeletion, file.IsProtected, file.FullPath, file.RootFolder, file.Length,
+                        file.Dimensions, file.LastWriteTimeLocal.ToString("O"),
+                        file.SimilarityPercent.ToString("0.0", CultureInfo.InvariantCulture),
+                        file.QualityScore.ToString("0.0", CultureInfo.InvariantCulture),
+                        file.SharpnessScore.ToString("0.0", CultureInfo.InvariantCulture), file.IsPinnedKeep,
+                        file.Exif?.CameraText, file.Exif?.DateTaken?.ToString("O"), file.Exif?.LensText, file.Exif?.Iso,
+                        file.Exif?.ExposureText, file.Exif?.ApertureText, file.Exif?.FocalLengthText, file.Exif?.HasGps == true, file.Sha256
+                    }.Select(Field)));
+                }
+            }
+
+            File.WriteAllLines(dialog.FileName, lines, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+            StatusText = $"Informe exportado: {dialog.FileName}";
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("No se pudo exportar CSV.", ex);
+            MessageBox.Show("No se pudo guardar el CSV.", "ImageTwin Pro", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 }
