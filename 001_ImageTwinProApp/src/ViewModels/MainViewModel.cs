@@ -706,7 +706,7 @@ public sealed partial class MainViewModel : ObservableObject
         };
 
         AddFolderCommand = new RelayCommand(AddFolder, () => !IsBusy);
-        RemoveFolderCommand = new RelayCommand(parameter => RemoveFolder(parameter as FolderEntryViewModel), parameter => parameter is FolderEntryViewModel && !IsBusy);
+        RemoveFolderCommand = new RelayCommand(parameter => RemoveFolder(parameter as FolderEntryViewModel), _ => !IsBusy);
         ClearFoldersCommand = new RelayCommand(ClearFolders, () => Folders.Count > 0 && !IsBusy);
         ClearResultsCommand = new RelayCommand(ClearResults, () => Groups.Count > 0 && !IsBusy);
         OpenRecycleBinCommand = new RelayCommand(OpenRecycleBin);
@@ -715,13 +715,13 @@ public sealed partial class MainViewModel : ObservableObject
         SwitchToSimilarAndScanCommand = new AsyncRelayCommand(SwitchToSimilarAndScanAsync, () => Folders.Count > 0 && !IsBusy);
         AutoSelectCommand = new RelayCommand(AutoSelect, () => Groups.Count > 0 && !IsBusy);
         ClearSelectionCommand = new RelayCommand(ClearSelection, () => HasSelection && !IsBusy);
-        MarkGroupCommand = new RelayCommand(parameter => MarkGroup(parameter as DuplicateGroup), parameter => parameter is DuplicateGroup && !IsBusy);
-        ClearGroupCommand = new RelayCommand(parameter => ClearGroup(parameter as DuplicateGroup), parameter => parameter is DuplicateGroup && !IsBusy);
-        KeepFileCommand = new RelayCommand(parameter => KeepFile(parameter as ImageFileInfo), parameter => parameter is ImageFileInfo && !IsBusy);
+        MarkGroupCommand = new RelayCommand(parameter => MarkGroup(parameter as DuplicateGroup), _ => !IsBusy);
+        ClearGroupCommand = new RelayCommand(parameter => ClearGroup(parameter as DuplicateGroup), _ => !IsBusy);
+        KeepFileCommand = new RelayCommand(parameter => KeepFile(parameter as ImageFileInfo), _ => !IsBusy);
         SetSimilarityPresetCommand = new RelayCommand(SetSimilarityPreset, _ => !IsBusy);
         DeleteSelectedCommand = new AsyncRelayCommand(DeleteSelectedAsync, () => HasSelection && !IsBusy);
         ExportCsvCommand = new RelayCommand(ExportCsv, () => Groups.Count > 0 && !IsBusy);
-        SetModeCommand = new RelayCommand(parameter => SetMode((AnalysisMode)parameter!), parameter => parameter is AnalysisMode && !IsBusy);
+        SetModeCommand = new RelayCommand(parameter => { if (parameter is AnalysisMode mode) SetMode(mode); }, _ => !IsBusy);
         NextTipCommand = new RelayCommand(NextTip);
         InitializePro10Commands();
         InitializeV13Commands();
