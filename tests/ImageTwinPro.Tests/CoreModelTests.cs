@@ -100,4 +100,37 @@ public class CoreModelTests
         var starved = ImageQualityEvaluator.Evaluate(Photo("a.jpg", 200_000));
         Assert.True(dense > jpeg && jpeg > starved);
     }
+
+    [Fact]
+    public void Result_progress_and_fingerprint_rules_hold_at_their_edges()
+    {
+        var groups = new[]
+        {
+            new DuplicateGroup { Key = "a", IsExact = true, Files = [File("a.jpg", 10), File("b.jpg", 10, keep: true), File("c.jpg", 10)] },
+            new DuplicateGroup { Key = "e", Files = [] }
+        };
+        var result = new ScanResult { Groups = groups, FilesPerRoot = new Dictionary<string, long>() };
+        Assert.Equal(2, result.DuplicateFiles);
+        Assert.Equal(20, result.RecoverableBytes);
+
+        Assert.Equal(0, new ScanProgress("x", 5, 0).Percentage);
+        Assert.Equal(100, new ScanProgress("x", 12, 10).Percentage);
+
+        var plain = new PerceptualFingerprint(1, 2, 10, 10);
+        Assert.Equal([1UL], plain.EffectivePHashVariants);
+        Assert.Empty(plain.EffectiveCropPHashVariants);
+    }
+
+    [Fact]
+    public void Exif_texts_and_signature_follow_the_fields_present()
+    {
+        var exif = new ExifMetadata { CameraMake = " canon ", ExposureSeconds = 0.004, FNumber = 2.8, Orientation = 6 };
+        var other = new ExifMetadata { CameraMake = "CANON", ExposureSeconds = 2, FNumber = 2.8 };
+
+        Assert.Equal("1/250 s", exif.ExposureText);
+        Assert.Equal("2 s", other.ExposureText);
+        Assert.Equal(exif.ComparisonSignature, other.ComparisonSignature);
+        Assert.False(new ExifMetadata { Orientation = 3 }.HasUsefulData);
+        Assert.Equal("Sin datos de cámara", new ExifMetadata().CameraText);
+    }
 }

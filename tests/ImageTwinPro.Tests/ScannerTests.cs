@@ -172,6 +172,8 @@ public sealed class ScannerTests : IDisposable
         CopyTo(Path.Combine(excluded, "x.png"), excluded, "x_copia.png");
         using (var across = Picture(3)) Save(across, excluded, "y.png");
         CopyTo(Path.Combine(excluded, "y.png"), shown, "y.png");
+        // A leading dot marks a file hidden on Linux, as the Hidden attribute does on Windows.
+        CopyTo(Path.Combine(excluded, "y.png"), shown, ".y_oculta.png");
 
         var result = await Scan(new ScanOptions
         {
@@ -213,6 +215,22 @@ public sealed class ScannerTests : IDisposable
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             new ImageDuplicateScanner(_cache).ScanAsync([root], new ScanOptions(), progress, cancellation.Token));
         Assert.True(progress.Reports > 0);
+    }
+
+    [Fact]
+    public async Task A_reset_pause_gate_holds_the_scan_until_it_is_set()
+    {
+        var root = Folder("fotos");
+        using (var picture = Picture(1)) Save(picture, root, "a.png");
+        CopyTo(Path.Combine(root, "a.png"), root, "b.png");
+        using var gate = new ManualResetEventSlim(initialState: false);
+
+        var scan = Task.Run(() => Scan(new ScanOptions { PauseGate = gate }, root));
+        await Task.Delay(500);
+        Assert.False(scan.IsCompleted);
+
+        gate.Set();
+        Assert.Single((await scan).Groups);
     }
 
     private sealed class CancelOnReport(CancellationTokenSource cancellation) : IProgress<ScanProgress>
