@@ -38,7 +38,8 @@ public sealed class ScanOptions
     /// </summary>
     public bool SkipOfflineFiles { get; init; } = true;
     /// <summary>
-    /// Case-insensitive path substrings. Any path containing a token is skipped.
+    /// Case-insensitive path tokens: plain text skips any path containing it, and a token with *
+    /// or ? is matched as a wildcard pattern.
     /// </summary>
     public IReadOnlyList<string> ExcludedPathTokens { get; init; } = [];
 
