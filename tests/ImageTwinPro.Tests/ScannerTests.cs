@@ -130,7 +130,7 @@ public sealed class ScannerTests : IDisposable
     public async Task Exif_groups_photos_with_the_same_camera_date_and_settings()
     {
         var root = Folder("fotos");
-        void Photo(int seed, string name, string date, ushort iso, double fNumber)
+        void Photo(int seed, string name, string date, ushort iso, Rational fNumber)
         {
             using var image = Picture(seed);
             image.Metadata.ExifProfile = new ExifProfile();
@@ -138,14 +138,16 @@ public sealed class ScannerTests : IDisposable
             image.Metadata.ExifProfile.SetValue(ExifTag.Model, "EOS 80D");
             image.Metadata.ExifProfile.SetValue(ExifTag.DateTimeOriginal, date);
             image.Metadata.ExifProfile.SetValue(ExifTag.ISOSpeedRatings, [iso]);
-            image.Metadata.ExifProfile.SetValue(ExifTag.FNumber, new Rational(fNumber));
+            image.Metadata.ExifProfile.SetValue(ExifTag.FNumber, fNumber);
+            image.Metadata.ExifProfile.SetValue(ExifTag.FocalLength, new Rational(0, 0));
             image.Metadata.ExifProfile.SetValue(ExifTag.ExposureTime, new Rational(1, (uint)iso));
             Save(image, root, name);
         }
 
-        Photo(1, "a.jpg", "2024:05:01 10:00:00", 200, 2.8);
-        Photo(2, "b.jpg", "2024:05:01 10:00:00", 200, 2.8);
-        Photo(3, "c.jpg", "2023:01:09 18:30:00", 1600, 8);
+        // A manual lens writes 0/0: read as absent, neither field is compared nor kept as NaN.
+        Photo(1, "a.jpg", "2024:05:01 10:00:00", 200, new Rational(2.8));
+        Photo(2, "b.jpg", "2024:05:01 10:00:00", 200, new Rational(0, 0));
+        Photo(3, "c.jpg", "2023:01:09 18:30:00", 1600, new Rational(8));
         using (var plain = Picture(4)) Save(plain, root, "d.jpg");
 
         var result = await Scan(new ScanOptions { Mode = AnalysisMode.Exif, SimilarityThreshold = 90 }, root);
@@ -157,6 +159,10 @@ public sealed class ScannerTests : IDisposable
         Assert.Equal(2, group.ExifComparableFiles);
         Assert.Equal("Canon EOS 80D", group.Files[0].Exif!.CameraText);
         Assert.Equal(200, group.Files[0].Exif!.Iso);
+        var manualLens = group.Files.Single(file => file.FileName == "b.jpg").Exif!;
+        Assert.Null(manualLens.FNumber);
+        Assert.Null(manualLens.FocalLengthMm);
+        Assert.Contains("\"FNumber\":null", System.Text.Json.JsonSerializer.Serialize(manualLens));
     }
 
     [Fact]
@@ -186,6 +192,8 @@ public sealed class ScannerTests : IDisposable
         Assert.Equal(["y.png", "y.png"], Names(Assert.Single(result.Groups)));
         Assert.Equal(2, result.FilesPerRoot[shown]);
         Assert.Equal(3, result.FilesPerRoot[excluded]);
+        // A whole drive marked "No self-scan" (here the file system's root) holds every group.
+        Assert.Empty((await Scan(new ScanOptions { SelfScanExcludedRoots = [Path.GetPathRoot(shown)!] }, shown, excluded)).Groups);
     }
 
     [Fact]
