@@ -301,6 +301,7 @@ public sealed partial class MainViewModel : ObservableObject
         OpenRecycleBinCommand.RaiseCanExecuteChanged();
         StartScanCommand.RaiseCanExecuteChanged();
         CancelScanCommand.RaiseCanExecuteChanged();
+        SetModeCommand.RaiseCanExecuteChanged();
         AutoSelectCommand.RaiseCanExecuteChanged();
         ClearSelectionCommand.RaiseCanExecuteChanged();
         MarkGroupCommand.RaiseCanExecuteChanged();

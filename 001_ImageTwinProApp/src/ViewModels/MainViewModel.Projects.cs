@@ -236,7 +236,7 @@ public sealed partial class MainViewModel
                     continue;
                 }
 
-                AddGroup(new DuplicateGroup
+                var group = new DuplicateGroup
                 {
                     Key = savedGroup.Key,
                     IsExact = savedGroup.IsExact,
@@ -245,7 +245,10 @@ public sealed partial class MainViewModel
                     ExifSimilarityPercent = savedGroup.ExifSimilarityPercent,
                     ExifComparableFiles = savedGroup.ExifComparableFiles,
                     Files = files
-                });
+                };
+                // Protection and pins are not in the file; they follow the current settings.
+                ApplyProtectionState(group);
+                AddGroup(group);
                 restoredGroups++;
             }
 

@@ -138,8 +138,8 @@ public sealed partial class MainViewModel : ObservableObject
                 var path = NormalizeFolderPath(rawPath);
 
                 // Paths are compared case-insensitively after normalization, so "C:\Fotos\" and
-                // "c:\fotos" count as the same folder.
-                if (Folders.Any(folder => string.Equals(folder.Path, path, StringComparison.OrdinalIgnoreCase)))
+                // "c:\fotos" count as the same folder; one inside a listed folder is covered too.
+                if (Folders.Any(folder => IsSameOrUnder(path, folder.Path)))
                 {
                     duplicates++;
                     continue;
@@ -574,9 +574,9 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         ApplyProtectionState(group);
-        // Protection state is refreshed before choosing the file to keep, so protected files are
-        // considered with their current state.
-        var preferred = ChooseKeepFile(group.Files);
+        // The copy the user chose with "Conservar" (or the rule's earlier pick) stays the keep;
+        // the rule chooses only when no file holds the flag, with protection already refreshed.
+        var preferred = group.Files.FirstOrDefault(file => file.IsRecommendedKeep) ?? ChooseKeepFile(group.Files);
 
         // Only non-preferred files are marked, and pinned, protected or auto-check-excluded files
         // are never marked. This leaves at least the preferred file in every group.
@@ -1087,6 +1087,10 @@ public sealed partial class MainViewModel : ObservableObject
             file.IsProtected = IsProtectedPath(file.FullPath);
             file.IsAutoCheckExcluded = autoCheckExcluded.Any(root => IsSameOrUnder(file.FullPath, root));
         }
+
+        // Pins are part of the protection: every path that refreshes it (scan results, marking,
+        // a loaded project) then sees the "Nunca eliminar" files.
+        ApplyPinnedState(group);
     }
 
     private bool IsProtectedPath(string path) => ParseList(ProtectedFolders).Any(folder =>
