@@ -172,14 +172,33 @@ public partial class MainWindow : Window
         }
 
         var dialog = new CloudSourcesWindow(_viewModel.SkipCloudOnlineOnlyFiles) { Owner = this };
-        if (dialog.ShowDialog() != true)
-            return;
+        var addSelected = dialog.ShowDialog() == true;
 
-        _viewModel.ApplyCloudSettings(dialog.SkipOnlineOnlyFiles);
-        _viewModel.AddCloudFolders(dialog.SelectedPaths);
+        // The safe-mode checkbox counts however the dialog is closed; folders only on "Añadir seleccionadas".
+        _viewModel.ApplyCloudSettings(dialog.SkipOnlineOnlyFiles, announce: dialog.SkipOnlineOnlyFiles != _viewModel.SkipCloudOnlineOnlyFiles);
+        if (addSelected)
+            _viewModel.AddCloudFolders(dialog.SelectedPaths);
     }
 
-    private void Recovery_Click(object sender, RoutedEventArgs e) => new RecoveryCenterWindow(_viewModel) { Owner = this }.ShowDialog();
+    // Template content is outside the logical tree that LocalizationService.Apply walks, so each
+    // folder, group and image card is translated as it loads.
+    private void Template_Loaded(object sender, RoutedEventArgs e) => LocalizationService.ApplyElement((DependencyObject)sender);
+
+    private void Recovery_Click(object sender, RoutedEventArgs e)
+    {
+        // Restoring replaces the folder list and the groups, which a running scan still uses.
+        if (_viewModel.IsBusy)
+        {
+            MessageBox.Show(
+                LocalizationService.Translate("Espera a que termine o cancela la operación actual antes de restaurar una sesión."),
+                LocalizationService.Translate("ImageTwin Pro · Análisis en curso"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
+            return;
+        }
+
+        new RecoveryCenterWindow(_viewModel) { Owner = this }.ShowDialog();
+    }
 
     private void History_Click(object sender, RoutedEventArgs e) => new OperationHistoryWindow { Owner = this }.ShowDialog();
 

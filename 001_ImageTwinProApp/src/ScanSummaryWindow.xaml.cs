@@ -24,7 +24,8 @@ public partial class ScanSummaryWindow : Window
         GroupsText.Text = report.Groups.ToString("N0");
         RecoverableText.Text = ImageFileInfo.FormatBytes(report.RecoverableBytes);
         ExactText.Text = report.ExactGroups.ToString("N0");
-        SimilarText.Text = report.SimilarGroups.ToString("N0");
+        // The row is labelled "VISUAL / EXIF": similar groups, then EXIF groups.
+        SimilarText.Text = $"{report.SimilarGroups:N0} / {report.ExifGroups:N0}";
         ReviewText.Text = report.NeedsReviewGroups.ToString("N0");
         GreenText.Text = report.GreenGroups.ToString("N0");
         // A zero or negative average shows a dash instead of "0/100".

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using ImageTwinPro.Core.Models;
 
 namespace ImageTwinPro.App.Services;
@@ -7,7 +8,11 @@ namespace ImageTwinPro.App.Services;
 /// </summary>
 public sealed class ImageTwinProject
 {
-    /// <summary>LoadProject accepts only files that carry this marker.</summary>
+    /// <summary>
+    /// LoadProject accepts only files that carry this marker; it is required in the JSON, so a file
+    /// without it does not pass on the default.
+    /// </summary>
+    [JsonRequired]
     public string Format { get; set; } = "ImageTwinProProject";
     public int SchemaVersion { get; set; } = 6;
     public AnalysisMode Mode { get; set; }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Documents;
 using System.Text.RegularExpressions;
 
 namespace ImageTwinPro.App.Services;
@@ -110,9 +111,11 @@ public static partial class LocalizationService
 
     private static void ApplyRecursive(DependencyObject root)
     {
-        // Elements with a bound value are skipped so a translation never overwrites a binding.
+        // Elements with a bound value are skipped so a translation never overwrites a binding; that
+        // includes a TextBlock made of bound Runs, whose Text setter would replace them.
         // Only one content-like property is translated per element, checked in this order.
-        if (root is TextBlock textBlock && BindingOperations.GetBindingExpression(textBlock, TextBlock.TextProperty) is null)
+        if (root is TextBlock textBlock && BindingOperations.GetBindingExpression(textBlock, TextBlock.TextProperty) is null
+            && !textBlock.Inlines.OfType<Run>().Any(run => BindingOperations.GetBindingExpression(run, Run.TextProperty) is not null))
             textBlock.Text = Translate(textBlock.Text);
         else if (root is HeaderedContentControl headered && headered.Header is string header && BindingOperations.GetBindingExpression(headered, HeaderedContentControl.HeaderProperty) is null)
             headered.Header = Translate(header);

@@ -30,12 +30,18 @@ public sealed class UserSettingsService
         return new UserSettings();
     }
 
+    /// <summary>
+    /// Written to a temporary file that then replaces the old one, so a crash mid-write never
+    /// leaves a truncated settings.json.
+    /// </summary>
     public void Save(UserSettings settings)
     {
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
-            File.WriteAllText(_settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+            var temporary = _settingsPath + ".tmp";
+            File.WriteAllText(temporary, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+            File.Move(temporary, _settingsPath, overwrite: true);
         }
         catch (Exception exception)
         {
