@@ -174,7 +174,8 @@ public partial class MainWindow : Window
         var dialog = new CloudSourcesWindow(_viewModel.SkipCloudOnlineOnlyFiles) { Owner = this };
         var addSelected = dialog.ShowDialog() == true;
 
-        // The safe-mode checkbox counts however the dialog is closed; folders only on "Añadir seleccionadas".
+        // The safe-mode checkbox counts however the dialog is closed; the selected folders are
+        // added only on "Añadir seleccionadas".
         _viewModel.ApplyCloudSettings(dialog.SkipOnlineOnlyFiles, announce: dialog.SkipOnlineOnlyFiles != _viewModel.SkipCloudOnlineOnlyFiles);
         if (addSelected)
             _viewModel.AddCloudFolders(dialog.SelectedPaths);
