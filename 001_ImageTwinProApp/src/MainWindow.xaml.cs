@@ -119,17 +119,20 @@ public partial class MainWindow : Window
         });
     }
 
+    /// <summary>While a scan or file operation runs, says so and returns true.</summary>
+    private bool RefusedWhileBusy(string message, string title)
+    {
+        if (!_viewModel.IsBusy)
+            return false;
+
+        MessageBox.Show(LocalizationService.Translate(message), LocalizationService.Translate(title), MessageBoxButton.OK, MessageBoxImage.Information);
+        return true;
+    }
+
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
-        if (_viewModel.IsBusy)
-        {
-            MessageBox.Show(
-                LocalizationService.Translate("Espera a que termine o cancela la operación actual antes de cambiar los ajustes PRO."),
-                LocalizationService.Translate("ImageTwin Pro · Ajustes PRO"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Information);
+        if (RefusedWhileBusy("Espera a que termine o cancela la operación actual antes de cambiar los ajustes PRO.", "ImageTwin Pro · Ajustes PRO"))
             return;
-        }
 
         var dialog = new ProSettingsWindow(
             _viewModel.KeepPreference,
@@ -161,15 +164,8 @@ public partial class MainWindow : Window
 
     private void Cloud_Click(object sender, RoutedEventArgs e)
     {
-        if (_viewModel.IsBusy)
-        {
-            MessageBox.Show(
-                LocalizationService.Translate("Espera a que termine o cancela la operación actual antes de modificar las fuentes cloud."),
-                LocalizationService.Translate("ImageTwin Pro · Nube"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Information);
+        if (RefusedWhileBusy("Espera a que termine o cancela la operación actual antes de modificar las fuentes cloud.", "ImageTwin Pro · Nube"))
             return;
-        }
 
         var dialog = new CloudSourcesWindow(_viewModel.SkipCloudOnlineOnlyFiles) { Owner = this };
         var addSelected = dialog.ShowDialog() == true;
@@ -188,15 +184,8 @@ public partial class MainWindow : Window
     private void Recovery_Click(object sender, RoutedEventArgs e)
     {
         // Restoring replaces the folder list and the groups, which a running scan still uses.
-        if (_viewModel.IsBusy)
-        {
-            MessageBox.Show(
-                LocalizationService.Translate("Espera a que termine o cancela la operación actual antes de restaurar una sesión."),
-                LocalizationService.Translate("ImageTwin Pro · Análisis en curso"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Information);
+        if (RefusedWhileBusy("Espera a que termine o cancela la operación actual antes de restaurar una sesión.", "ImageTwin Pro · Análisis en curso"))
             return;
-        }
 
         new RecoveryCenterWindow(_viewModel) { Owner = this }.ShowDialog();
     }
