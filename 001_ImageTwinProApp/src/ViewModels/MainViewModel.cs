@@ -655,7 +655,7 @@ public sealed partial class MainViewModel : ObservableObject
     private TimeSpan _lastElapsed;
     private int _tipIndex;
     private DateTime _lastRecoveryProgressSaveUtc;
-    private bool _selectionStatsPending;
+    private bool _groupStatsPending;
 
     private string _selectedSortOption = "Prioridad de revisión";
     private string _selectedPerformanceProfile = "Equilibrado";
@@ -1066,17 +1066,20 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void Group_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(DuplicateGroup.RecoverableBytes))
+        // Bulk actions tick, re-rank or protect thousands of files. Summing every group on each
+        // change would grow with the square of the groups, so the totals are recounted once, after
+        // them.
+        if (e.PropertyName is not (nameof(DuplicateGroup.RecoverableBytes) or nameof(DuplicateGroup.SelectedCount)) || _groupStatsPending)
+            return;
+
+        _groupStatsPending = true;
+        System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
         {
+            _groupStatsPending = false;
             _recoverableBytes = Groups.Sum(group => group.RecoverableBytes);
             OnPropertyChanged(nameof(RecoverableText));
-        }
-        else if (e.PropertyName == nameof(DuplicateGroup.SelectedCount) && !_selectionStatsPending)
-        {
-            // Bulk actions tick thousands of files; the totals are recounted once, after them.
-            _selectionStatsPending = true;
-            System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(new Action(NotifySelectionStats), System.Windows.Threading.DispatcherPriority.Background);
-        }
+            NotifySelectionStats();
+        }), System.Windows.Threading.DispatcherPriority.Background);
     }
 
     private void ApplyProtectionState(DuplicateGroup group)
@@ -1183,7 +1186,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void NotifySelectionStats()
     {
-        _selectionStatsPending = false;
         OnPropertyChanged(nameof(SelectedFilesCount));
         OnPropertyChanged(nameof(HasSelection));
         OnPropertyChanged(nameof(SelectedFilesText));
