@@ -51,8 +51,8 @@ public partial class ProSettingsWindow : Window
         string uiLanguage)
     {
         InitializeComponent();
-        // The language is matched against each item's Tag, while the keep preference below is
-        // matched against the visible Content.
+        // The language and the keep preference are both matched against each item's Tag, the value
+        // Save_Click stores.
         SelectLanguage(uiLanguage);
         SelectComboValue(KeepPreferenceCombo, keepPreference);
         // Formatted with the current culture so the same culture can parse it back in Save_Click,
@@ -93,10 +93,9 @@ public partial class ProSettingsWindow : Window
     {
         foreach (ComboBoxItem item in comboBox.Items.OfType<ComboBoxItem>())
         {
-            // Compared with the displayed Content under the current culture, so a value saved
-            // while the UI used another language may fail to match and fall back to the first
-            // item.
-            if (string.Equals(item.Content?.ToString(), value, StringComparison.CurrentCultureIgnoreCase))
+            // Compared with the Tag that Save_Click stores, or with the Content of an item that has
+            // no Tag, so a saved value finds its item whatever the displayed text.
+            if (string.Equals((item.Tag ?? item.Content)?.ToString(), value, StringComparison.CurrentCultureIgnoreCase))
             {
                 comboBox.SelectedItem = item;
                 return;
