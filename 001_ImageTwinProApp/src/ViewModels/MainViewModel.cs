@@ -503,7 +503,12 @@ public sealed partial class MainViewModel : ObservableObject
         _cts.Cancel();
     }
 
-    public void CancelActiveScan() => _cts?.Cancel();
+    public void CancelActiveScan()
+    {
+        // Released as in CancelScan, so a scan paused on the gate can observe the token.
+        _pauseGate?.Set();
+        _cts?.Cancel();
+    }
 
     private void UpdateScanProgress(ScanProgress value)
     {
