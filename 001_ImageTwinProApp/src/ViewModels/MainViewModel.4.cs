@@ -396,10 +396,9 @@ namespace ImageTwinPro.App.ViewModels
                 {
                     folder.ExcludeFromSelfScan = entry.ExcludeFromSelfScan;
                     folder.ExcludeFromAutoCheck = entry.ExcludeFromAutoCheck;
-                    // FolderImageCounts was built with a case-insensitive comparer when saved, but
-                    // after deserialization the comparer may differ, so a lookup can miss on case
-                    // alone.
-                    if (project.FolderImageCounts.TryGetValue(folder.Path, out var count))
+                    // FolderImageCounts is keyed by the saved entry's path, and deserialization
+                    // rebuilds it with the default, case-sensitive comparer.
+                    if (project.FolderImageCounts.TryGetValue(entry.Path, out var count))
                     {
                         folder.ImageCount = count;
                     }

@@ -164,10 +164,10 @@ public sealed partial class MainViewModel
                 {
                     folder.ExcludeFromSelfScan = saved.ExcludeFromSelfScan;
                     folder.ExcludeFromAutoCheck = saved.ExcludeFromAutoCheck;
-                    // The image-count dictionary is looked up with the folder's current Path. The
-                    // dictionary was saved with OrdinalIgnoreCase, but deserialization builds it
-                    // again with its default comparer, so this lookup may be case-sensitive.
-                    if (project.FolderImageCounts.TryGetValue(folder.Path, out var savedCount))
+                    // The image-count dictionary is looked up with the saved entry's path, its key
+                    // when saved, since deserialization builds it again with its default,
+                    // case-sensitive comparer.
+                    if (project.FolderImageCounts.TryGetValue(saved.Path, out var savedCount))
                     {
                         folder.ImageCount = savedCount;
                     }
