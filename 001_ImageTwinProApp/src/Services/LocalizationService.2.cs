@@ -79,12 +79,12 @@ public static partial class LocalizationService
         (@"^(\d+) archivos marcados$", "$1 selected files"),
         (@"^Sesión restaurada · (.+) carpetas listas para analizar\.$", "Session restored · $1 folders ready to scan."),
         (@"^Preparando (.+) grupos para revisión…$", "Preparing $1 groups for review…"),
-        (@"^Análisis completado · (.+) grupos encontrados · (.+)$", "Scan complete · $1 groups found · $2"),
+        (@"^Análisis completado · (.+) grupos · (.+) copias potenciales\.$", "Scan complete · $1 groups found · $2 potential copies."),
         (@"^Auto-selección aplicada · (.+) copias marcadas · siempre se conserva una por grupo\.$", "Auto-selection applied · $1 copies selected · one copy is always preserved per group."),
         (@"^Enviando (.+) archivos a la Papelera…$", "Sending $1 files to Recycle Bin…"),
         (@"^Informe exportado: (.+)$", "Report exported: $1"),
         (@"^Proyecto guardado · (.+)$", "Project saved · $1"),
-        (@"^Proyecto cargado · (.+) grupos restaurados$", "Project loaded · $1 groups restored")
+        (@"^Proyecto cargado · (.+) grupos restaurados\.$", "Project loaded · $1 groups restored.")
     };
 
     /// <summary>
@@ -103,10 +103,12 @@ public static partial class LocalizationService
         (@"^(\d+) archivos marcados$", "$1 fichiers sélectionnés"),
         (@"^Sesión restaurada · (.+) carpetas listas para analizar\.$", "Session restaurée · $1 dossiers prêts à analyser."),
         (@"^Preparando (.+) grupos para revisión…$", "Préparation de $1 groupes pour vérification…"),
+        (@"^Análisis completado · (.+) grupos · (.+) copias potenciales\.$", "Analyse terminée · $1 groupes trouvés · $2 copies potentielles."),
         (@"^Auto-selección aplicada · (.+) copias marcadas · siempre se conserva una por grupo\.$", "Sélection automatique appliquée · $1 copies sélectionnées · une copie est toujours conservée par groupe."),
         (@"^Enviando (.+) archivos a la Papelera…$", "Envoi de $1 fichiers vers la Corbeille…"),
         (@"^Informe exportado: (.+)$", "Rapport exporté : $1"),
-        (@"^Proyecto guardado · (.+)$", "Projet enregistré · $1")
+        (@"^Proyecto guardado · (.+)$", "Projet enregistré · $1"),
+        (@"^Proyecto cargado · (.+) grupos restaurados\.$", "Projet chargé · $1 groupes restaurés.")
     };
 
     /// <summary>
@@ -125,10 +127,12 @@ public static partial class LocalizationService
         (@"^(\d+) archivos marcados$", "$1 ausgewählte Dateien"),
         (@"^Sesión restaurada · (.+) carpetas listas para analizar\.$", "Sitzung wiederhergestellt · $1 Ordner bereit zur Analyse."),
         (@"^Preparando (.+) grupos para revisión…$", "$1 Gruppen werden zur Prüfung vorbereitet…"),
+        (@"^Análisis completado · (.+) grupos · (.+) copias potenciales\.$", "Analyse abgeschlossen · $1 Gruppen gefunden · $2 mögliche Kopien."),
         (@"^Auto-selección aplicada · (.+) copias marcadas · siempre se conserva una por grupo\.$", "Automatische Auswahl angewendet · $1 Kopien markiert · pro Gruppe bleibt immer eine Kopie erhalten."),
         (@"^Enviando (.+) archivos a la Papelera…$", "$1 Dateien werden in den Papierkorb verschoben…"),
         (@"^Informe exportado: (.+)$", "Bericht exportiert: $1"),
-        (@"^Proyecto guardado · (.+)$", "Projekt gespeichert · $1")
+        (@"^Proyecto guardado · (.+)$", "Projekt gespeichert · $1"),
+        (@"^Proyecto cargado · (.+) grupos restaurados\.$", "Projekt geladen · $1 Gruppen wiederhergestellt.")
     };
 
     private static readonly Dictionary<string, string> En = new(StringComparer.Ordinal)
