@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         _viewModel.ApplyCloudSettings(settings.SkipCloudOnlineOnlyFiles, announce: false);
         _viewModel.RestoreSession(settings.Folders, settings.Mode, settings.SimilarityThreshold, settings.ShowTips, settings.PerformanceProfile);
         _viewModel.RestoreFolderRules(settings.SelfScanExcludedFolders, settings.AutoCheckExcludedFolders);
-        _viewModel.RestoreV13Settings(settings.ViewMode, settings.ThumbnailScale);
+        _viewModel.RestoreViewSettings(settings.ViewMode, settings.ThumbnailScale);
         _viewModel.SetPinnedFiles(settings.PinnedFiles);
 
         DataContext = _viewModel;
@@ -41,9 +41,9 @@ public partial class MainWindow : Window
         bool transformInvariantMatching, bool cropTolerantMatching, bool announce)
     {
         _viewModel.ApplyProSettings(keepPreference, minimumFileSizeKb, excludeHiddenAndSystemFiles, excludedPathTokens, protectedFolders, announce);
-        _viewModel.ApplyPro10Settings(autoDeleteEmptyFolders, matchExclusionsAgainstFullPath, announce);
-        _viewModel.ApplyV11Settings(readExifMetadata, transformInvariantMatching, announce);
-        _viewModel.ApplyV12Settings(cropTolerantMatching, announce);
+        _viewModel.ApplyFolderSettings(autoDeleteEmptyFolders, matchExclusionsAgainstFullPath, announce);
+        _viewModel.ApplyExifAndVisualSettings(readExifMetadata, transformInvariantMatching, announce);
+        _viewModel.ApplyCropSettings(cropTolerantMatching, announce);
     }
 
     private void Window_DragOver(object sender, DragEventArgs e)

@@ -305,7 +305,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    public void ApplyV11Settings(bool readExifMetadata, bool transformInvariantMatching, bool announce = true)
+    public void ApplyExifAndVisualSettings(bool readExifMetadata, bool transformInvariantMatching, bool announce = true)
     {
         ReadExifMetadata = readExifMetadata;
         TransformInvariantMatching = transformInvariantMatching;
@@ -328,7 +328,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    public void ApplyV12Settings(bool cropTolerantMatching, bool announce = true)
+    public void ApplyCropSettings(bool cropTolerantMatching, bool announce = true)
     {
         CropTolerantMatching = cropTolerantMatching;
         if (announce && HasFolders && !IsBusy)
@@ -380,12 +380,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     public RelayCommand DryRunCommand { get; private set; } = null!;
 
-    private void InitializeV13Commands()
+    private void InitializeDryRunCommand()
     {
         DryRunCommand = new RelayCommand(ShowDryRun, () => HasSelection && !IsBusy);
     }
 
-    public void RestoreV13Settings(string viewMode, double thumbnailScale)
+    public void RestoreViewSettings(string viewMode, double thumbnailScale)
     {
         SelectedViewMode = ViewModes.Contains(viewMode ?? string.Empty) ? viewMode! : "Tarjetas";
         // Unlike the setter, an out-of-range stored scale resets to 100% instead of being clamped

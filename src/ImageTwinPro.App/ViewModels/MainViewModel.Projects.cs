@@ -143,11 +143,11 @@ public sealed partial class MainViewModel
             SimilarityThreshold = project.SimilarityThreshold;
             SelectedPerformanceProfile = project.PerformanceProfile;
             ApplyProSettings(project.KeepPreference, project.MinimumFileSizeKb, project.ExcludeHiddenAndSystemFiles, project.ExcludedPathTokens, project.ProtectedFolders, false);
-            ApplyPro10Settings(project.AutoDeleteEmptyFolders, project.MatchExclusionsAgainstFullPath, false);
-            ApplyV11Settings(project.ReadExifMetadata, project.TransformInvariantMatching, false);
-            ApplyV12Settings(project.CropTolerantMatching, false);
+            ApplyFolderSettings(project.AutoDeleteEmptyFolders, project.MatchExclusionsAgainstFullPath, false);
+            ApplyExifAndVisualSettings(project.ReadExifMetadata, project.TransformInvariantMatching, false);
+            ApplyCropSettings(project.CropTolerantMatching, false);
             ApplyCloudSettings(project.SkipCloudOnlineOnlyFiles, false);
-            RestoreV13Settings(project.ViewMode, project.ThumbnailScale);
+            RestoreViewSettings(project.ViewMode, project.ThumbnailScale);
             SetPinnedFiles(project.PinnedFiles);
             // Cloud roots are forced before the folders are added, so the folders that are
             // re-added can pick up the saved cloud flag.

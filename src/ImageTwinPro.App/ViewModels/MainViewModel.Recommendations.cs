@@ -289,7 +289,7 @@ public sealed partial class MainViewModel : ObservableObject
         NotifyTips();
     }
     /// <summary>
-    /// Commands created in InitializePro10Commands are accessed with null-conditional calls, so
+    /// Commands created in InitializeProCommands are accessed with null-conditional calls, so
     /// this method is safe to run before that initialization.
     /// </summary>
     private void RefreshCommands()
@@ -361,7 +361,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    private void InitializePro10Commands()
+    private void InitializeProCommands()
     {
         AddNetworkPathCommand = new RelayCommand(AddNetworkPath, () => !IsBusy);
         SaveProjectCommand = new RelayCommand(SaveProject, () => !IsBusy && Folders.Count > 0);
@@ -379,7 +379,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Applies saved PRO flags. The status message appears only when requested, when folders exist
     /// and when no scan is running, because the filters take effect on the next analysis.
     /// </summary>
-    public void ApplyPro10Settings(bool autoDeleteEmptyFolders, bool matchExclusionsAgainstFullPath, bool announce = true)
+    public void ApplyFolderSettings(bool autoDeleteEmptyFolders, bool matchExclusionsAgainstFullPath, bool announce = true)
     {
         AutoDeleteEmptyFolders = autoDeleteEmptyFolders;
         MatchExclusionsAgainstFullPath = matchExclusionsAgainstFullPath;

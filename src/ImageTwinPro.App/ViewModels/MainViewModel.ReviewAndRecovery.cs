@@ -62,7 +62,7 @@ namespace ImageTwinPro.App.ViewModels
 
         public bool HasRecoverySession => RecoverySessionService.Exists;
 
-        private void InitializeV19Commands()
+        private void InitializeReviewCommands()
         {
             // Pausing is only offered during a scan that is not being cancelled.
             PauseResumeCommand = new RelayCommand(TogglePause, () => IsScanning && !IsCancelling);
@@ -375,11 +375,11 @@ namespace ImageTwinPro.App.ViewModels
             SimilarityThreshold = project.SimilarityThreshold;
             SelectedPerformanceProfile = project.PerformanceProfile;
             ApplyProSettings(project.KeepPreference, project.MinimumFileSizeKb, project.ExcludeHiddenAndSystemFiles, project.ExcludedPathTokens, project.ProtectedFolders, announce: false);
-            ApplyPro10Settings(project.AutoDeleteEmptyFolders, project.MatchExclusionsAgainstFullPath, announce: false);
-            ApplyV11Settings(project.ReadExifMetadata, project.TransformInvariantMatching, announce: false);
-            ApplyV12Settings(project.CropTolerantMatching, announce: false);
+            ApplyFolderSettings(project.AutoDeleteEmptyFolders, project.MatchExclusionsAgainstFullPath, announce: false);
+            ApplyExifAndVisualSettings(project.ReadExifMetadata, project.TransformInvariantMatching, announce: false);
+            ApplyCropSettings(project.CropTolerantMatching, announce: false);
             ApplyCloudSettings(project.SkipCloudOnlineOnlyFiles, announce: false);
-            RestoreV13Settings(project.ViewMode, project.ThumbnailScale);
+            RestoreViewSettings(project.ViewMode, project.ThumbnailScale);
             SetPinnedFiles(project.PinnedFiles);
 
             SetForcedCloudRoots(project.Folders.Where(folder => folder.IsCloud).Select(folder => folder.Path));

@@ -728,9 +728,9 @@ public sealed partial class MainViewModel : ObservableObject
         ExportCsvCommand = new RelayCommand(ExportCsv, () => Groups.Count > 0 && !IsBusy);
         SetModeCommand = new RelayCommand(parameter => { if (parameter is AnalysisMode mode) SetMode(mode); }, _ => !IsBusy);
         NextTipCommand = new RelayCommand(NextTip);
-        InitializePro10Commands();
-        InitializeV13Commands();
-        InitializeV19Commands();
+        InitializeProCommands();
+        InitializeDryRunCommand();
+        InitializeReviewCommands();
 
         ApplySort();
         StatusText = "Añade una o varias carpetas para comenzar.";
