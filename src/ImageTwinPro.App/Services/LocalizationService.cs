@@ -65,9 +65,9 @@ public static partial class LocalizationService
     /// </summary>
     private static string Canonicalize(string source)
     {
-        foreach (var sourcePair in Languages.Values)
+        foreach (var table in Languages.Values)
         {
-            foreach (var pair in sourcePair)
+            foreach (var pair in table)
                 if (string.Equals(pair.Value, source, StringComparison.Ordinal)) return pair.Key;
         }
         return source;
@@ -119,10 +119,10 @@ public static partial class LocalizationService
             textBlock.Text = Translate(textBlock.Text);
         else if (root is HeaderedContentControl headered && headered.Header is string header && BindingOperations.GetBindingExpression(headered, HeaderedContentControl.HeaderProperty) is null)
             headered.Header = Translate(header);
-        else if (root is HeaderedItemsControl headered2 && headered2.Header is string header2 && BindingOperations.GetBindingExpression(headered2, HeaderedItemsControl.HeaderProperty) is null)
-            headered2.Header = Translate(header2);
-        else if (root is ContentControl cc && cc.Content is string content && BindingOperations.GetBindingExpression(cc, ContentControl.ContentProperty) is null)
-            cc.Content = Translate(content);
+        else if (root is HeaderedItemsControl headeredItems && headeredItems.Header is string itemsHeader && BindingOperations.GetBindingExpression(headeredItems, HeaderedItemsControl.HeaderProperty) is null)
+            headeredItems.Header = Translate(itemsHeader);
+        else if (root is ContentControl contentControl && contentControl.Content is string content && BindingOperations.GetBindingExpression(contentControl, ContentControl.ContentProperty) is null)
+            contentControl.Content = Translate(content);
 
         if (root is FrameworkElement element && element.ToolTip is string toolTip && BindingOperations.GetBindingExpression(element, ToolTipService.ToolTipProperty) is null)
             element.ToolTip = Translate(toolTip);

@@ -211,7 +211,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// Translates both parts of a tip, using the Spanish text as the lookup key.
     /// </summary>
-    private static (string Title, string Text) LT(string title, string text) => (LocalizationService.Translate(title), LocalizationService.Translate(text));
+    private static (string Title, string Text) TranslateTip(string title, string text) => (LocalizationService.Translate(title), LocalizationService.Translate(text));
 
     /// <summary>
     /// The first tip depends on context and is chosen by the first matching state: scanning, then
@@ -222,32 +222,32 @@ public sealed partial class MainViewModel : ObservableObject
     private IReadOnlyList<(string Title, string Text)> GetTips()
     {
         var first = IsScanning
-            ? LT("Análisis en curso", "Puedes seguir viendo el archivo actual y detener el proceso cuando quieras. La caché conservará el trabajo ya calculado para futuros análisis.")
+            ? TranslateTip("Análisis en curso", "Puedes seguir viendo el archivo actual y detener el proceso cuando quieras. La caché conservará el trabajo ya calculado para futuros análisis.")
             : !HasFolders
-                ? LT("Empieza por una carpeta", "Añade una o varias carpetas, o arrástralas desde el Explorador. ImageTwin Pro buscará también dentro de sus subcarpetas.")
+                ? TranslateTip("Empieza por una carpeta", "Añade una o varias carpetas, o arrástralas desde el Explorador. ImageTwin Pro buscará también dentro de sus subcarpetas.")
                 : HasSelection
-                    ? LT("Revisión antes de borrar", LocalizationService.TranslateFormat("Tienes {0:N0} archivos marcados. Abre la vista previa o el comparador antes de enviarlos a la Papelera.", SelectedFilesCount))
+                    ? TranslateTip("Revisión antes de borrar", LocalizationService.TranslateFormat("Tienes {0:N0} archivos marcados. Abre la vista previa o el comparador antes de enviarlos a la Papelera.", SelectedFilesCount))
                     : HasGroups
-                        ? LT("Primero decide qué conservar", "La etiqueta CONSERVAR es una recomendación automática. Puedes cambiarla en cualquier grupo y después usar “Marcar copias”.")
+                        ? TranslateTip("Primero decide qué conservar", "La etiqueta CONSERVAR es una recomendación automática. Puedes cambiarla en cualquier grupo y después usar “Marcar copias”.")
                         : _selectedMode == AnalysisMode.Similar
-                            ? LT("Umbral de similitud", SimilarityGuidance)
+                            ? TranslateTip("Umbral de similitud", SimilarityGuidance)
                             : _selectedMode == AnalysisMode.Exif
-                                ? LT("EXIF es una pista, no una sentencia", "Este modo agrupa fotografías por metadatos compatibles como cámara, fecha, objetivo, ISO, apertura y focal. Úsalo para localizar candidatos y confirma siempre el contenido antes de borrar.")
+                                ? TranslateTip("EXIF es una pista, no una sentencia", "Este modo agrupa fotografías por metadatos compatibles como cámara, fecha, objetivo, ISO, apertura y focal. Úsalo para localizar candidatos y confirma siempre el contenido antes de borrar.")
                                 : _selectedMode == AnalysisMode.CompareFolders
-                                    ? LT("Comparar carpetas", "Este modo solo muestra copias exactas presentes en raíces distintas. Es ideal para contrastar Fotos, Backup, NAS o discos externos.")
-                                    : LT("Empieza por Exactos", "SHA-256 confirma copias idénticas byte a byte. Después puedes pasar a Similares para encontrar redimensionados, recomprimidos o cambios de formato.");
+                                    ? TranslateTip("Comparar carpetas", "Este modo solo muestra copias exactas presentes en raíces distintas. Es ideal para contrastar Fotos, Backup, NAS o discos externos.")
+                                    : TranslateTip("Empieza por Exactos", "SHA-256 confirma copias idénticas byte a byte. Después puedes pasar a Similares para encontrar redimensionados, recomprimidos o cambios de formato.");
 
         return new (string Title, string Text)[]
         {
             first,
-            LT("Consejo de seguridad", "ImageTwin Pro nunca permite eliminar todas las imágenes de un grupo. Aun así, revisa especialmente los grupos de similitud visual."),
-            LT("Qué significa CONSERVAR", LocalizationService.TranslateFormat("La regla activa es “{0}”. Puedes cambiarla desde Ajustes PRO o elegir manualmente otra copia en cualquier grupo.", LocalizationService.Translate(KeepPreference))),
-            LT("Bibliotecas grandes", "El motor trabaja fuera de la interfaz y limita las actualizaciones visuales para mantener ImageTwin Pro fluido. El perfil Equilibrado es el recomendado."),
-            LT("Perfil de rendimiento", PerformanceGuidance),
-            LT("Carpetas sin solapamientos", "Si añades una carpeta que ya está incluida dentro de otra seleccionada, ImageTwin Pro la omite para evitar escanear dos veces las mismas imágenes."),
-            LT("Busca dentro de resultados", "Usa el filtro de resultados para localizar un nombre de archivo, una carpeta o una ruta concreta sin repetir el análisis."),
-            LT("Rutas protegidas", "En Ajustes PRO puedes declarar carpetas que nunca se auto-marcarán para Papelera. Es útil para originales, archivo maestro o bibliotecas de referencia."),
-            LT("Exclusiones", "Puedes ignorar rutas temporales, miniaturas, cachés o imágenes muy pequeñas antes de calcular hashes. Menos ruido y menos trabajo innecesario.")
+            TranslateTip("Consejo de seguridad", "ImageTwin Pro nunca permite eliminar todas las imágenes de un grupo. Aun así, revisa especialmente los grupos de similitud visual."),
+            TranslateTip("Qué significa CONSERVAR", LocalizationService.TranslateFormat("La regla activa es “{0}”. Puedes cambiarla desde Ajustes PRO o elegir manualmente otra copia en cualquier grupo.", LocalizationService.Translate(KeepPreference))),
+            TranslateTip("Bibliotecas grandes", "El motor trabaja fuera de la interfaz y limita las actualizaciones visuales para mantener ImageTwin Pro fluido. El perfil Equilibrado es el recomendado."),
+            TranslateTip("Perfil de rendimiento", PerformanceGuidance),
+            TranslateTip("Carpetas sin solapamientos", "Si añades una carpeta que ya está incluida dentro de otra seleccionada, ImageTwin Pro la omite para evitar escanear dos veces las mismas imágenes."),
+            TranslateTip("Busca dentro de resultados", "Usa el filtro de resultados para localizar un nombre de archivo, una carpeta o una ruta concreta sin repetir el análisis."),
+            TranslateTip("Rutas protegidas", "En Ajustes PRO puedes declarar carpetas que nunca se auto-marcarán para Papelera. Es útil para originales, archivo maestro o bibliotecas de referencia."),
+            TranslateTip("Exclusiones", "Puedes ignorar rutas temporales, miniaturas, cachés o imágenes muy pequeñas antes de calcular hashes. Menos ruido y menos trabajo innecesario.")
         };
     }
 

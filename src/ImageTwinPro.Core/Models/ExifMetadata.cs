@@ -82,7 +82,7 @@ public sealed class ExifMetadata
             // Fields keep fixed positions with empty slots for missing values, so two signatures
             // only match when the same fields agree.
             const char sep = '|';
-            var sb = new[]
+            var fields = new[]
             {
                 Normalize(CameraMake),
                 Normalize(CameraModel),
@@ -92,7 +92,7 @@ public sealed class ExifMetadata
                 FNumber?.ToString("0.###", CultureInfo.InvariantCulture) ?? string.Empty,
                 FocalLengthMm?.ToString("0.###", CultureInfo.InvariantCulture) ?? string.Empty
             };
-            return string.Join(sep, sb);
+            return string.Join(sep, fields);
         }
     }
 

@@ -385,7 +385,7 @@ public sealed class SqliteHashCache : IHashCache
     private static IReadOnlyList<ulong> ParseHashList(string value, ulong fallback)
     {
         var parsed = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(item => ulong.TryParse(item, out var item64) ? (ulong?)item64 : null)
+            .Select(item => ulong.TryParse(item, out var hash) ? (ulong?)hash : null)
             .Where(item => item.HasValue).Select(item => item!.Value).Distinct().ToArray();
         return parsed.Length > 0 ? parsed : [fallback];
     }
