@@ -46,9 +46,8 @@ public sealed class SqliteHashCache : IHashCache
             await InitializeCoreAsync(cancellationToken);
         }
         catch (SqliteException exception)
-            when (exception.SqliteErrorCode is 11 or 26)
+            when (exception.SqliteErrorCode is SQLitePCL.raw.SQLITE_CORRUPT or SQLitePCL.raw.SQLITE_NOTADB)
         {
-            // SQLITE_CORRUPT o SQLITE_NOTADB.
             // La caché no debe bloquear la aplicación.
             // Se recrea la base local y se continúa.
             RecoverCorruptDatabase();
