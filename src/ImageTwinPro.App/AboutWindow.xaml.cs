@@ -58,15 +58,13 @@ namespace ImageTwinPro.App
 
         private void CopyInfo_Click(object sender, RoutedEventArgs e)
         {
-            // The links here are written out again rather than taken from the constants above, so
-            // a changed URL must be edited in both places.
             string info = new StringBuilder()
                 .AppendLine("ImageTwin Pro")
                 .AppendLine($"{LocalizationService.Translate("Versión")}: {_version}")
                 .AppendLine(LocalizationService.Translate("Creado por Nombre Autor - autor.example"))
-                .AppendLine("Web: https://autor.example")
-                .AppendLine("Blog: https://autor.example/blog/")
-                .AppendLine("Colaborar: https://www.paypal.com/paypalme/example-author")
+                .AppendLine($"Web: {WebsiteUrl}")
+                .AppendLine($"Blog: {BlogUrl}")
+                .AppendLine($"Colaborar: {PaypalUrl}")
                 .AppendLine($"Diagnóstico: {AppLogger.LogDirectory}")
                 .ToString();
 

@@ -446,8 +446,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void ShowDryRun()
     {
-        var win = new DryRunWindow(BuildDryRunReport()) { Owner = System.Windows.Application.Current.MainWindow };
-        win.ShowDialog();
+        new DryRunWindow(BuildDryRunReport()) { Owner = System.Windows.Application.Current.MainWindow }.ShowDialog();
     }
 
     public RelayCommand PauseResumeCommand { get; private set; } = null!;
