@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Xml.Linq;
 using System.Windows;
 using ImageTwinPro.App.Services;
 using ImageTwinPro.Core.Models;
@@ -321,53 +322,53 @@ public sealed partial class MainViewModel
 
         try
         {
-            var root = new System.Xml.Linq.XElement("ImageTwinProResults",
-                new System.Xml.Linq.XAttribute("version", "1.9.1"),
-                new System.Xml.Linq.XAttribute("mode", CurrentMode),
-                new System.Xml.Linq.XAttribute("exportedAt", DateTime.Now.ToString("O")));
+            var root = new XElement("ImageTwinProResults",
+                new XAttribute("version", "1.9.1"),
+                new XAttribute("mode", CurrentMode),
+                new XAttribute("exportedAt", DateTime.Now.ToString("O")));
             // Group indexes in the report start at 1 and follow the current order of Groups, not
             // the filtered view.
             var index = 0;
             foreach (var group in Groups)
             {
                 index++;
-                var groupElement = new System.Xml.Linq.XElement("Group",
-                    new System.Xml.Linq.XAttribute("index", index),
-                    new System.Xml.Linq.XAttribute("type", group.IsExact ? "Exact" : group.IsExifMatch ? "Exif" : "Similar"),
-                    new System.Xml.Linq.XAttribute("similarity", group.GroupSimilarity.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)),
-                    new System.Xml.Linq.XAttribute("exifSimilarity", group.ExifSimilarityPercent?.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty),
-                    new System.Xml.Linq.XAttribute("recoverableBytes", group.RecoverableBytes));
+                var groupElement = new XElement("Group",
+                    new XAttribute("index", index),
+                    new XAttribute("type", group.IsExact ? "Exact" : group.IsExifMatch ? "Exif" : "Similar"),
+                    new XAttribute("similarity", group.GroupSimilarity.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)),
+                    new XAttribute("exifSimilarity", group.ExifSimilarityPercent?.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty),
+                    new XAttribute("recoverableBytes", group.RecoverableBytes));
                 foreach (var file in group.Files)
                 {
-                    groupElement.Add(new System.Xml.Linq.XElement("File",
-                        new System.Xml.Linq.XAttribute("keep", file.IsRecommendedKeep),
-                        new System.Xml.Linq.XAttribute("selected", file.IsSelectedForDeletion),
-                        new System.Xml.Linq.XAttribute("protected", file.IsProtected),
-                        new System.Xml.Linq.XElement("Path", file.FullPath),
-                        new System.Xml.Linq.XElement("Root", file.RootFolder),
-                        new System.Xml.Linq.XElement("SizeBytes", file.Length),
-                        new System.Xml.Linq.XElement("Dimensions", file.Dimensions),
-                        new System.Xml.Linq.XElement("Modified", file.LastWriteTimeLocal.ToString("O")),
-                        new System.Xml.Linq.XElement("Similarity", file.SimilarityPercent.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)),
-                        new System.Xml.Linq.XElement("QualityScore", file.QualityScore.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)),
-                        new System.Xml.Linq.XElement("SharpnessScore", file.SharpnessScore.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)),
-                        new System.Xml.Linq.XElement("PinnedKeep", file.IsPinnedKeep),
-                        new System.Xml.Linq.XElement("Exif",
-                            new System.Xml.Linq.XElement("Camera", file.Exif?.CameraText ?? string.Empty),
-                            new System.Xml.Linq.XElement("DateTaken", file.Exif?.DateTaken?.ToString("O") ?? string.Empty),
-                            new System.Xml.Linq.XElement("Lens", file.Exif?.LensText ?? string.Empty),
-                            new System.Xml.Linq.XElement("ISO", file.Exif?.Iso?.ToString() ?? string.Empty),
-                            new System.Xml.Linq.XElement("Exposure", file.Exif?.ExposureText ?? string.Empty),
-                            new System.Xml.Linq.XElement("Aperture", file.Exif?.ApertureText ?? string.Empty),
-                            new System.Xml.Linq.XElement("FocalLength", file.Exif?.FocalLengthText ?? string.Empty),
-                            new System.Xml.Linq.XElement("HasGps", file.Exif?.HasGps == true)),
-                        new System.Xml.Linq.XElement("Sha256", file.Sha256 ?? string.Empty)));
+                    groupElement.Add(new XElement("File",
+                        new XAttribute("keep", file.IsRecommendedKeep),
+                        new XAttribute("selected", file.IsSelectedForDeletion),
+                        new XAttribute("protected", file.IsProtected),
+                        new XElement("Path", file.FullPath),
+                        new XElement("Root", file.RootFolder),
+                        new XElement("SizeBytes", file.Length),
+                        new XElement("Dimensions", file.Dimensions),
+                        new XElement("Modified", file.LastWriteTimeLocal.ToString("O")),
+                        new XElement("Similarity", file.SimilarityPercent.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)),
+                        new XElement("QualityScore", file.QualityScore.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)),
+                        new XElement("SharpnessScore", file.SharpnessScore.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)),
+                        new XElement("PinnedKeep", file.IsPinnedKeep),
+                        new XElement("Exif",
+                            new XElement("Camera", file.Exif?.CameraText ?? string.Empty),
+                            new XElement("DateTaken", file.Exif?.DateTaken?.ToString("O") ?? string.Empty),
+                            new XElement("Lens", file.Exif?.LensText ?? string.Empty),
+                            new XElement("ISO", file.Exif?.Iso?.ToString() ?? string.Empty),
+                            new XElement("Exposure", file.Exif?.ExposureText ?? string.Empty),
+                            new XElement("Aperture", file.Exif?.ApertureText ?? string.Empty),
+                            new XElement("FocalLength", file.Exif?.FocalLengthText ?? string.Empty),
+                            new XElement("HasGps", file.Exif?.HasGps == true)),
+                        new XElement("Sha256", file.Sha256 ?? string.Empty)));
                 }
 
                 root.Add(groupElement);
             }
 
-            new System.Xml.Linq.XDocument(root).Save(dialog.FileName);
+            new XDocument(root).Save(dialog.FileName);
             StatusText = $"Informe XML exportado · {dialog.FileName}";
         }
         catch (Exception ex)
